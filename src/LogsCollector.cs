@@ -8,7 +8,7 @@ namespace Valrara
     public class LogsCollector : MonoBehaviour
     {
         public static DateTime startDateTime = System.DateTime.UtcNow;
-        public static string APP_NAME { get; private set; }
+        public static string APP_NAME { get; private set; } = "valrara";
         public static System.Action<string, string, LogType, DateTime> onLogWrite;
         private void Awake()
         {

@@ -4,8 +4,6 @@ using Valrara.Multiplayer.Player.Hook;
 using Valrara.Multiplayer.Player.Movment;
 using Valrara.Multiplayer.Shark;
 using Valrara.Multiplayer.UI;
-using Valrara.Multiplayer.UI.HudGui;
-using Steamworks;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 

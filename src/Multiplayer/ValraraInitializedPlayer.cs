@@ -3,9 +3,6 @@ using Valrara.Multiplayer.Player.Hook;
 using Valrara.Multiplayer.UI;
 using Valrara.Multiplayer.Data;
 using Valrara.Multiplayer.Shark;
-using Valrara.Multiplayer.UI.HudGui;
-using Valrara.Multiplayer.UI.HudGui.Player;
-using Steamworks;
 using Valrara.Multiplayer.Player.Movment;
 
 namespace Valrara.Multiplayer

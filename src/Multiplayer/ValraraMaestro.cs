@@ -183,6 +183,7 @@ namespace Valrara.Multiplayer
             if(m_isInitialized == false)
             {
                 m_logsCollector = gameObject.AddComponent<LogsCollector>(); //Add logs collector.
+                gameObject.AddComponent<Dev.Console.ServerConsole>().InitConsole(); //Add dev console.
                 Data.ValraraConfiguration.Load();
                 //Initialize here everything what is global for maestro!!!
                 MasterServer.ClearHostList();

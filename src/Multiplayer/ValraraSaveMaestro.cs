@@ -8,11 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using Valrara.CrossSceneReference;
-using Valrara.Multiplayer.Physics;
-using Valrara.Multiplayer.Player.Combat;
-using Valrara.Multiplayer.Furnace;
-using Valrara.Multiplayer.Player.Elementes;
 using Valrara.Multiplayer.Player.Movment;
 
 namespace Valrara.Multiplayer

@@ -115,12 +115,12 @@ namespace Valrara.Multiplayer.Player
 
                         if (Input.GetKey(KeyCode.Q))
                         {
-                            // Moves this component's transform, not the free camera.
-                            transform.position += transform.up * verticalSpeed * Time.deltaTime;
+                            // Q and E move the free camera up and down.
+                            m_newFreeCamera.transform.position += m_newFreeCamera.transform.up * verticalSpeed * Time.deltaTime;
                         }
                         if (Input.GetKey(KeyCode.E))
                         {
-                            transform.position -= transform.up * verticalSpeed * Time.deltaTime;
+                            m_newFreeCamera.transform.position -= m_newFreeCamera.transform.up * verticalSpeed * Time.deltaTime;
                         }
                     }
                 }

@@ -39,7 +39,7 @@ namespace Valrara.Multiplayer.World
             RemoveResult      _result       = new RemoveResult(false, false, null);
             int               _addedAmount  = 0;
 
-            Slot[] _allSlots = this.allSlots;
+            Slot[] _allSlots = this.allSlots.ToArray();
             for (int x = 0; x < _allSlots.Length; x++)
             {
                 Slot _slot = _allSlots[x];

@@ -1,10 +1,7 @@
 using System.Linq;
 using UnityEngine;
 using Valrara;
-using Valrara.LowLevel;
 using Valrara.Multiplayer;
-using Valrara.Multiplayer.LowLevel;
-using Valrara.Multiplayer.Receivers;
 using Valrara.Multiplayer.UI;
 
 namespace Valrara.Multiplayer.UI.Fragment

@@ -1,9 +1,6 @@
 using Valrara;
 using Valrara.Multiplayer;
-using Valrara.Multiplayer.LowLevel;
-using Valrara.Multiplayer.Receivers;
 using Valrara.Multiplayer.UI;
-using Valrara.LowLevel;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;

@@ -29,9 +29,9 @@ namespace Valrara.Multiplayer.UI.Fragment
 			GUI.skin.label.fontStyle = FontStyle.Normal;
 			GUI.skin.label.fontSize = 15;
 
-			if (m_info.Length > 1) {
+			if (m_info.Length > 0) {
 				m_scrollView = GUILayout.BeginScrollView(m_scrollView);
-				for (int i = 1; i < m_info.Length; i++) {
+				for (int i = 0; i < m_info.Length; i++) {
 					GUILayout.Label("●" + m_info[i]);
 					GUILayout.Space(3);
 				}

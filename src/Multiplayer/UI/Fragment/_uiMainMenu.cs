@@ -1,5 +1,4 @@
 using Valrara.Multiplayer.Data;
-using Valrara.Multiplayer.Events.Component;
 using UnityEngine;
 
 namespace Valrara.Multiplayer.UI.Fragment
@@ -322,10 +321,9 @@ namespace Valrara.Multiplayer.UI.Fragment
           }
           else
           {
-            m_connectHelpText = "Network connection error: " + networkConnectionError.ToString();
-            // ToDefault empties the help text just set, so the error shown a line above is cleared
-            // at once.
+            // Old help texts are cleared first, so the error set on the next line stays shown.
             ToDefault();
+            m_connectHelpText = "Network connection error: " + networkConnectionError.ToString();
           }
         }
         else

@@ -1,5 +1,4 @@
 using Valrara.Multiplayer.Data;
-using Valrara.Multiplayer.Events.Others;
 using System;
 using UnityEngine;
 

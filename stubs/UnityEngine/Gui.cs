@@ -1,0 +1,93 @@
+// Stand-in for the Unity engine's immediate-mode GUI (GUI, GUILayout, skins, styles, events).
+using System;
+
+namespace UnityEngine
+{
+    public static class GUI
+    {
+        public delegate void WindowFunction(int id);
+
+        public static Color color { get; set; } = Color.white;
+        public static Color contentColor { get; set; } = Color.white;
+        public static GUISkin skin { get; set; } = new GUISkin();
+
+        // Draws the window's contents right away; only the title is recorded for the window itself.
+        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
+        {
+            GuiRecorder.Title(text);
+            func(id);
+            return clientRect;
+        }
+
+        public static void Label(Rect position, string text) { GuiRecorder.Text(text); }
+        public static void Box(Rect position, string text) { GuiRecorder.Text(text); }
+        public static bool Button(Rect position, string text) { return GuiRecorder.Button(text); }
+        public static bool Button(Rect position, string text, GUIStyle style) { return GuiRecorder.Button(text); }
+
+        public static void SetNextControlName(string name) { GuiRecorder.s_nextName = name; }
+        public static void FocusControl(string name) { GuiRecorder.s_focused = name ?? string.Empty; }
+        public static string GetNameOfFocusedControl() { return GuiRecorder.s_focused; }
+    }
+
+    public static class GUILayout
+    {
+        public static void Label(string text, params GUILayoutOption[] options) { GuiRecorder.Text(text); }
+        public static void Box(string text, params GUILayoutOption[] options) { GuiRecorder.Text(text); }
+        public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(text); }
+        public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.Field(text, null); }
+        public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options)
+        {
+            return GuiRecorder.Field(password, new string(maskChar, password.Length));
+        }
+        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, text); }
+        public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
+        {
+            return GuiRecorder.Slider(value, leftValue, rightValue);
+        }
+
+        public static void Space(float pixels) { }
+        public static void FlexibleSpace() { }
+        public static void BeginHorizontal(params GUILayoutOption[] options) { }
+        public static void EndHorizontal() { }
+        public static void BeginArea(Rect screenRect) { }
+        public static void EndArea() { }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
+        public static void EndScrollView() { }
+
+        public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
+        public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }
+        public static GUILayoutOption ExpandWidth(bool expand) { return new GUILayoutOption(); }
+        public static GUILayoutOption ExpandHeight(bool expand) { return new GUILayoutOption(); }
+    }
+
+    // Layout is not computed here, so the options hold nothing.
+    public sealed class GUILayoutOption
+    {
+        internal GUILayoutOption() { }
+    }
+
+    public sealed class GUISkin
+    {
+        public GUIStyle box { get; set; } = new GUIStyle();
+        public GUIStyle label { get; set; } = new GUIStyle();
+        public GUIStyle textField { get; set; } = new GUIStyle();
+    }
+
+    public sealed class GUIStyle
+    {
+        public TextAnchor alignment { get; set; }
+        public int fontSize { get; set; }
+        public FontStyle fontStyle { get; set; }
+    }
+
+    public enum EventType { KeyDown = 4, KeyUp = 5, Repaint = 7, Layout = 8 }
+
+    public sealed class Event
+    {
+        public EventType type { get; set; }
+        public KeyCode keyCode { get; set; }
+        public bool isKey { get { return type == EventType.KeyDown || type == EventType.KeyUp; } }
+
+        public static Event current { get { return GuiRecorder.s_event; } }
+    }
+}
