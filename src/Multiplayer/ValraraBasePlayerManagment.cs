@@ -60,7 +60,7 @@ namespace Valrara.Multiplayer
             if (_is == 1)
             {
                 DebugPlus.Log("Server&&Client version OK.");
-                m_networkView.RPC("RpcWriteData", RPCMode.Server, Network.player, ValraraInitializedPlayer.u_playerNickname, Fragment._uiLobbyMenu.m_colorR, Fragment._uiLobbyMenu.m_colorG, Fragment._uiLobbyMenu.m_colorB);
+                m_networkView.RPC("RpcWriteData", RPCMode.Server, Network.player, ValraraInitializedPlayer.u_playerNickname, UI.Fragment._uiLobbyMenu.m_colorR, UI.Fragment._uiLobbyMenu.m_colorG, UI.Fragment._uiLobbyMenu.m_colorB);
             }
             else
             {

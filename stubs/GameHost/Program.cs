@@ -170,7 +170,10 @@ public static class Program
                         Net net = Find(a[0]).GetComponent<Net>();
                         for (int i = 1; i < a.Length; i++)
                         {
-                            GameObject go = PoolManager.singleton.GetObjectFromPool(Item(a[i]));
+                            // A floating item of that name, else a new one of that item.
+                            GameObject go = EngineLoop.AllObjects.FirstOrDefault(o => o.name == a[i] && o.GetComponent<PickupItem>() != null);
+                            if (go == null)
+                                go = PoolManager.singleton.GetObjectFromPool(Item(a[i]));
                             go.transform.position = net.transform.position;
                             EngineLoop.Invoke(net.collector, "OnTriggerEnter", new object[] { go.GetComponent<Collider>() });
                         }

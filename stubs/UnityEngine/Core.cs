@@ -197,8 +197,8 @@ namespace UnityEngine
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
             var go = new GameObject(type.ToString());
-            go.AddComponent<Renderer>();
-            go.AddComponent<Collider>();
+            go.AddComponent<MeshRenderer>();
+            if (type == PrimitiveType.Capsule) go.AddComponent<CapsuleCollider>(); else go.AddComponent<Collider>();
             return go;
         }
     }

@@ -34,10 +34,10 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) { GuiRecorder.Text(text); }
         public static void Box(string text, params GUILayoutOption[] options) { GuiRecorder.Text(text); }
         public static bool Button(string text, params GUILayoutOption[] options) { return GuiRecorder.Button(text); }
-        public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.Field(text, null); }
+        public static string TextField(string text, params GUILayoutOption[] options) { return GuiRecorder.Field(text, '\0'); }
         public static string PasswordField(string password, char maskChar, params GUILayoutOption[] options)
         {
-            return GuiRecorder.Field(password, new string(maskChar, password.Length));
+            return GuiRecorder.Field(password, maskChar);
         }
         public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return GuiRecorder.Toggle(value, text); }
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)

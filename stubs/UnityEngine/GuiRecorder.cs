@@ -122,8 +122,9 @@ namespace UnityEngine
             return n >= 1 && n <= matches.Count ? matches[n - 1] : null;
         }
 
-        // Records a control and returns the host's action armed for it this frame, if any.
-        private static object Draw(string kind, string key, string line)
+        // Registers a control and returns the host's action armed for it this frame, if any; the
+        // caller then records the control's line.
+        private static object Draw(string kind, string key)
         {
             bool named = s_nextName != null;
             s_nextName = null;
@@ -133,7 +134,6 @@ namespace UnityEngine
             s_counts[countKey] = count + 1;
             var control = new Control { kind = kind, key = key, occurrence = count + 1, named = named };
             s_controls.Add(control);
-            s_lines.Add(line);
             object action;
             if (s_active.TryGetValue(control.Id, out action))
                 s_active.Remove(control.Id);
@@ -168,28 +168,34 @@ namespace UnityEngine
 
         internal static bool Button(string text)
         {
-            return Draw("button", text, "[" + text + "]") != null;
+            bool clicked = Draw("button", text) != null;
+            s_lines.Add("[" + text + "]");
+            return clicked;
         }
 
-        // masked is the text shown for a password field, null for a plain field.
-        internal static string Field(string text, string masked)
+        // maskChar is '\0' for a plain field.
+        internal static string Field(string text, char maskChar)
         {
             string name = NextFieldName();
-            object typed = Draw("field", name, "<" + name + ": " + (masked ?? text) + ">");
-            return typed != null ? (string)typed : text;
+            string result = (string)Draw("field", name) ?? text;
+            s_lines.Add("<" + name + ": " + (maskChar == '\0' ? result : new string(maskChar, result.Length)) + ">");
+            return result;
         }
 
         internal static bool Toggle(bool value, string text)
         {
-            object flip = Draw("toggle", text, (value ? "[x] " : "[ ] ") + text);
-            return flip != null ? !value : value;
+            bool result = Draw("toggle", text) != null ? !value : value;
+            s_lines.Add((result ? "[x] " : "[ ] ") + text);
+            return result;
         }
 
         internal static float Slider(float value, float leftValue, float rightValue)
         {
             string name = NextFieldName();
-            object set = Draw("slider", name, "<" + name + " = " + value.ToString("0.##", CultureInfo.InvariantCulture) + ">");
-            return set != null ? Mathf.Clamp((float)set, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue)) : value;
+            object set = Draw("slider", name);
+            float result = set != null ? Mathf.Clamp((float)set, Math.Min(leftValue, rightValue), Math.Max(leftValue, rightValue)) : value;
+            s_lines.Add("<" + name + " = " + result.ToString("0.##", CultureInfo.InvariantCulture) + ">");
+            return result;
         }
     }
 }

@@ -96,10 +96,10 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) { Console.Out.WriteLine("[Log] " + message); }
-        public static void LogWarning(object message) { Console.Out.WriteLine("[Warning] " + message); }
-        public static void LogError(object message) { Console.Out.WriteLine("[Error] " + message); }
-        public static void LogException(Exception exception) { Console.Out.WriteLine("[Exception] " + exception); }
+        public static void Log(object message) { Console.Error.WriteLine("[Log] " + message); }
+        public static void LogWarning(object message) { Console.Error.WriteLine("[Warning] " + message); }
+        public static void LogError(object message) { Console.Error.WriteLine("[Error] " + message); }
+        public static void LogException(Exception exception) { Console.Error.WriteLine("[Exception] " + exception); }
     }
 
     // Like the engine: public instance fields only (no properties), nested objects by their fields.
@@ -118,13 +118,16 @@ namespace UnityEngine
             for (int i = info.Properties.Count - 1; i >= 0; i--)
             {
                 MemberInfo member = info.Properties[i].AttributeProvider as MemberInfo;
-                if (!(member is FieldInfo) || (((FieldInfo)member).Attributes & FieldAttributes.NotSerialized) != 0)
+                if (!(member is FieldInfo) || member.IsDefined(typeof(NonSerializedAttribute), false))
                     info.Properties.RemoveAt(i);
             }
         }
 
         public static string ToJson(object obj) { return obj == null ? "" : JsonSerializer.Serialize(obj, obj.GetType(), s_options); }
 
-        public static T FromJson<T>(string json) { return JsonSerializer.Deserialize<T>(json, s_options); }
+        public static T FromJson<T>(string json)
+        {
+            return string.IsNullOrEmpty(json) ? default(T) : JsonSerializer.Deserialize<T>(json, s_options);
+        }
     }
 }

@@ -22,6 +22,11 @@ namespace Valrara.Multiplayer.Player
             }
             int _index = (int)item.iItem.index;
             base.PickUp(item);
+            // The game pools what it picked up; an item still active was not taken.
+            if (item.gameObject.activeSelf)
+            {
+                return;
+            }
             if (_plank != null)
             {
                 ValraraPlankSpawner.m_planks.Remove(_plank);
