@@ -17,6 +17,7 @@ public static class Program
     static volatile bool s_endOfInput;
     static readonly Stopwatch s_clock = Stopwatch.StartNew();
     static double s_waitUntil;
+    static Action s_afterFrame;   // a report printed once the next frame has run
 
     public static void Main()
     {
@@ -34,19 +35,28 @@ public static class Program
         reader.IsBackground = true;
         reader.Start();
 
-        long frame = 0;
+        long frame = 0, nextCommandFrame = 0;
         double start = s_clock.Elapsed.TotalSeconds;
         while (!EngineLoop.QuitRequested)
         {
-            if (s_clock.Elapsed.TotalSeconds >= s_waitUntil)
+            // Two frames between commands: a click is seen by the next frame's GUI, its result drawn in the one after.
+            if (s_clock.Elapsed.TotalSeconds >= s_waitUntil && frame >= nextCommandFrame)
             {
                 string line;
                 if (s_lines.TryDequeue(out line))
+                {
                     Run(line);
+                    nextCommandFrame = frame + 2;
+                }
                 else if (s_endOfInput && s_lines.IsEmpty)
                     Application.Quit();
             }
             EngineLoop.RunFrame();
+            if (s_afterFrame != null)
+            {
+                s_afterFrame();
+                s_afterFrame = null;
+            }
             frame++;
             double ahead = start + frame / 60.0 - s_clock.Elapsed.TotalSeconds;
             if (ahead > 0)
@@ -196,6 +206,9 @@ public static class Program
                         foreach (Component c in go.GetComponents<Component>())
                             any |= EngineLoop.Invoke(c, "OnMouseOver", new object[0]);
                         Report(any, a[0] + " can't be used");
+                        Chest chest = go.GetComponent<Chest>();
+                        if (chest != null)
+                            s_afterFrame = () => Console.WriteLine("chest " + go.name + (chest.inventoryReference.gameObject.activeSelf ? " is open" : " is closed"));
                         break;
                     }
                 case "chest": Chest(Find(a[0]), int.Parse(a[1]), Item(a[2]), int.Parse(a[3])); break;
@@ -274,6 +287,11 @@ public static class Program
     {
         Chest chest = go.GetComponent<Chest>();
         Inventory inv = chest.inventoryReference;
+        if (!inv.gameObject.activeSelf)
+        {
+            Console.WriteLine("chest " + go.name + " is not open");
+            return;
+        }
         Slot slot = inv.allSlots[slotIndex];
         ValraraSlotData data = new ValraraSlotData() { m_targetInventory = inv, m_inventoryTransform = inv.transform, m_slot = slot.transform, m_editMode = 0 };
         if (amount > 0)
@@ -327,8 +345,8 @@ public static class Program
     static void PrintObjects(string filter)
     {
         foreach (GameObject go in EngineLoop.AllObjects.ToList())
-            if (go != null && (go.name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
-                Console.WriteLine(go.name + " " + go.transform.position + (go.activeInHierarchy ? "" : " (inactive)"));
+            if (go != null && go.activeInHierarchy && (go.name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
+                Console.WriteLine(go.name + " " + go.transform.position);
     }
 
     static Transform LocalPlayer()

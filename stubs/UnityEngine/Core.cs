@@ -16,7 +16,7 @@ namespace UnityEngine
         public virtual string name { get { return m_name; } set { m_name = value; } }
         public int GetInstanceID() { return m_id; }
         public override string ToString() { return name; }
-        public override bool Equals(object other) { return other is Object o ? this == o : other == null && m_destroyed; }
+        public override bool Equals(object other) { return other == null ? m_destroyed : ReferenceEquals(this, other); }
         public override int GetHashCode() { return m_id; }
 
         public static bool operator ==(Object a, Object b)
