@@ -44,6 +44,7 @@ namespace Valrara.Tests
             s_folder = Path.Combine(Path.GetTempPath(), "valrara-rules-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(s_folder);
             Directory.SetCurrentDirectory(s_folder);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(s_folder, true); } catch (IOException) { } };
             Environment.SetEnvironmentVariable("VALRARA_MASTER_DIR", Path.Combine(s_folder, "master"));
             GameScenes.Register();
             SceneManager.LoadScene("MainMenuScene");

@@ -76,6 +76,8 @@ namespace Valrara.Tests
             finally
             {
                 typeof(ValraraConfiguration).GetProperty("m_used").SetValue(null, used);
+                InProcessEngine.Boot();
+                Directory.Delete(folder, true);
             }
         }
 
@@ -158,7 +160,7 @@ namespace Valrara.Tests
         {
             string mine = ValraraShark.m_myValraraShark.name;
             Assert.Equal(Network.player, ValraraShark.GetShark(mine).m_player);
-            Assert.Null(ValraraShark.GetShark(mine + "0"));
+            Assert.Null(ValraraShark.GetShark("sharkOfPlayer_"));
         }
 
         [Fact]
@@ -238,20 +240,20 @@ namespace Valrara.Tests
         }
 
         [Theory]
-        [InlineData(ItemIndex.Plank, 3, true, true, 2, 5)]
-        [InlineData(ItemIndex.Plank, 7, true, true, 0, 3)]
-        [InlineData(ItemIndex.Plank, 12, true, false, 0, 0)]
-        [InlineData(ItemIndex.Hinge, 1, false, false, 5, 5)]
-        public void RemoveItemTakesAcrossSlotsAndReselects(ItemIndex item, int amount, bool succeeded, bool fully, int left0, int left1)
+        [InlineData(ItemIndex.Plank, 3, true, true, 2, 5, 5)]
+        [InlineData(ItemIndex.Plank, 12, true, true, 0, 0, 3)]
+        [InlineData(ItemIndex.Plank, 17, true, false, 0, 0, 0)]
+        [InlineData(ItemIndex.Hinge, 1, false, false, 5, 5, 5)]
+        public void RemoveItemTakesAcrossSlotsAndReselects(ItemIndex item, int amount, bool succeeded, bool fully, int left0, int left1, int left2)
         {
             PlayerInventory player = PlayerInventory.Singleton;
             List<Slot> slots = player.allSlots;
             foreach (Slot s in slots)
                 s.Reset();
             IItem plank = Inventory.GetItemOfType(ItemIndex.Plank);
-            slots[0].SetItem(plank, 5);
-            slots[1].SetItem(plank, 5);
-            player.hotbar.selectedIndex = 1;
+            for (int i = 0; i < 3; i++)
+                slots[i].SetItem(plank, 5);
+            player.hotbar.selectedIndex = 2;
             player.hotbar.selectedItem = plank;
             ValraraInventory inventory = ValraraInventory.MakeValraraInventory(player);
             try
@@ -259,8 +261,8 @@ namespace Valrara.Tests
                 RemoveResult result = inventory.RemoveItem(item, amount);
                 Assert.Equal(succeeded, result.succeded);
                 Assert.Equal(fully, result.fullyRemoved);
-                Assert.Equal(new[] { left0, left1 }, new[] { slots[0].amount, slots[1].amount });
-                Assert.Equal(left1 > 0 ? plank : null, player.hotbar.selectedItem);
+                Assert.Equal(new[] { left0, left1, left2 }, new[] { slots[0].amount, slots[1].amount, slots[2].amount });
+                Assert.Equal(left2 > 0 ? plank : null, player.hotbar.selectedItem);
             }
             finally
             {

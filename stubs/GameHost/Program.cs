@@ -227,6 +227,10 @@ public static class Program
                 default: Console.WriteLine("unknown command: " + cmd); break;
             }
         }
+        catch (IndexOutOfRangeException)
+        {
+            Console.WriteLine("error: missing argument");
+        }
         catch (Exception e)
         {
             Console.WriteLine("error: " + e.GetType().Name + ": " + e.Message);
