@@ -44,10 +44,15 @@ namespace Valrara.Tests
         public void StartGame()
         {
             Peers[0].Run("click Start game");
+            WaitForGame();
+        }
+
+        public void WaitForGame()
+        {
             foreach (GameHostProcess peer in Peers)
             {
                 peer.GuiWith("The game started!");
-                Poll(peer, "objects sharkOfPlayer_", o => Count(o, "sharkOfPlayer_") == Peers.Length);
+                Poll(() => Objects(peer, "sharkOfPlayer_"), o => Count(o, "sharkOfPlayer_") == Peers.Length);
             }
         }
 
@@ -57,17 +62,23 @@ namespace Valrara.Tests
                 peer.Dispose();
         }
 
-        /// <summary>Runs the command until its output passes the check (or the time is out); returns the last output.</summary>
-        public static string Poll(GameHostProcess peer, string command, Func<string, bool> ok, int seconds = 20)
+        /// <summary>The `objects` lines alone (log lines printed meanwhile left out).</summary>
+        public static string Objects(GameHostProcess peer, string filter)
+        {
+            return string.Join("\n", peer.Run("objects " + filter).Split('\n').Where(l => !l.StartsWith("[") && !l.StartsWith("> ")));
+        }
+
+        /// <summary>Reads until the text passes the check (or the time is out); returns the last text.</summary>
+        public static string Poll(Func<string> read, Func<string, bool> ok, int seconds = 20)
         {
             var clock = Stopwatch.StartNew();
-            string output = peer.Run(command);
-            while (!ok(output) && clock.Elapsed.TotalSeconds < seconds)
+            string text = read();
+            while (!ok(text) && clock.Elapsed.TotalSeconds < seconds)
             {
                 Thread.Sleep(200);
-                output = peer.Run(command);
+                text = read();
             }
-            return output;
+            return text;
         }
 
         public static int Count(string text, string part)

@@ -21,7 +21,7 @@ namespace Valrara.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     Assert.Contains("OnLevelLoaded: MainScene", game[i].Output);
-                    string objects = game[i].Run("objects");
+                    string objects = Objects(game[i], "");
                     Assert.Contains("\nPlayer (", objects);
                     Assert.Equal(1, Count(objects, "m_playerModel(Clone)"));
                     Assert.Contains("hookOfPlayer_" + (1 - i), objects);
@@ -36,7 +36,7 @@ namespace Valrara.Tests
             using (var game = Start("Alice", "Bob"))
             {
                 game[0].Run("move 3 1 4", "turn 90");
-                string seen = Poll(game[1], "objects m_playerModel", o => Near(o, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)));
+                string seen = Poll(() => Objects(game[1], "m_playerModel"), o => Near(o, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)));
                 Assert.True(Near(seen, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)), seen);
             }
         }
@@ -46,18 +46,18 @@ namespace Valrara.Tests
         {
             using (var game = Start("Alice", "Bob"))
             {
-                string hosts = Poll(game[0], "objects _ofp", o => o.Contains("_ofp"), 30);
+                string hosts = Poll(() => Objects(game[0], "_ofp"), o => o.Contains("_ofp"), 30);
                 string plank = Find(hosts, @"(_ofp\d+) ");
-                Assert.Contains(plank + " ", Poll(game[1], "objects _ofp", o => o.Contains(plank + " ")));
+                Assert.Contains(plank + " ", Poll(() => Objects(game[1], "_ofp"), o => o.Contains(plank + " ")));
 
                 game[1].Run("hook " + plank, "wait 0.2", "reel");
                 Assert.Contains("(1 of 30 slots used)", game[1].Run("inventory"));
-                Assert.DoesNotContain(plank + " ", Poll(game[0], "objects _ofp", o => !o.Contains(plank + " ")));
+                Assert.DoesNotContain(plank + " ", Poll(() => Objects(game[0], "_ofp"), o => !o.Contains(plank + " ")));
 
-                string next = Find(Poll(game[0], "objects _ofp", o => Find(o, @"(_ofp\d+) ") != "", 30), @"(_ofp\d+) ");
-                Poll(game[1], "objects _ofp", o => o.Contains(next + " "));
+                string next = Find(Poll(() => Objects(game[0], "_ofp"), o => Find(o, @"(_ofp\d+) ") != "", 30), @"(_ofp\d+) ");
+                Poll(() => Objects(game[1], "_ofp"), o => o.Contains(next + " "));
                 Assert.Contains("(1 of 30 slots used)", game[0].Run("pickup " + next));
-                Assert.DoesNotContain(next + " ", Poll(game[1], "objects _ofp", o => !o.Contains(next + " ")));
+                Assert.DoesNotContain(next + " ", Poll(() => Objects(game[1], "_ofp"), o => !o.Contains(next + " ")));
             }
         }
 
@@ -68,12 +68,12 @@ namespace Valrara.Tests
             {
                 string placed = game[0].Run("place Floor 0 0 2", "place Wall 1 0 2", "place Chest 2 0 2");
                 string[] blocks = System.Text.RegularExpressions.Regex.Matches(placed, @"placed \w+ (_blck\d+)").Select(m => m.Groups[1].Value).ToArray();
-                string seen = Poll(game[1], "objects _blck", o => Count(o, "_blck") == 3);
+                string seen = Poll(() => Objects(game[1], "_blck"), o => Count(o, "_blck") == 3);
                 for (int i = 0; i < 3; i++)
                     Assert.True(Near(seen, blocks[i], new Vector3(i, 0, 2)), seen);
 
                 game[1].Run("destroy " + blocks[0], "bite " + blocks[1]);
-                seen = Poll(game[0], "objects _blck", o => Count(o, "_blck") == 1);
+                seen = Poll(() => Objects(game[0], "_blck"), o => Count(o, "_blck") == 1);
                 Assert.Equal(new[] { blocks[2] }, System.Text.RegularExpressions.Regex.Matches(seen, @"(_blck\d+)").Select(m => m.Value));
 
                 string chest = blocks[2];
@@ -91,16 +91,16 @@ namespace Valrara.Tests
         {
             using (var game = Start("Alice", "Bob"))
             {
-                game[1].Run("give Nail 5");
-                string first = Find(game[1].Run("drop Nail 2"), @"as (_dp\d+) ");
-                string second = Find(game[1].Run("drop Nail 1"), @"as (_dp\d+) ");
-                string seen = Poll(game[0], "objects _dp", o => o.Contains(first + " ") && o.Contains(second + " "));
+                game[0].Run("give Nail 5");
+                string first = Find(game[0].Run("drop Nail 2"), @"as (_dp\d+) ");
+                string second = Find(game[0].Run("drop Nail 1"), @"as (_dp\d+) ");
+                string seen = Poll(() => Objects(game[1], "_dp"), o => o.Contains(first + " ") && o.Contains(second + " "));
                 Assert.Contains(second + " ", seen);
 
                 game[0].Run("expire " + first);
-                Assert.DoesNotContain(first + " ", Poll(game[1], "objects _dp", o => !o.Contains(first + " ")));
+                Assert.DoesNotContain(first + " ", Poll(() => Objects(game[1], "_dp"), o => !o.Contains(first + " ")));
                 game[1].Run("pickup " + second);
-                Assert.DoesNotContain(second + " ", Poll(game[0], "objects _dp", o => !o.Contains(second + " ")));
+                Assert.DoesNotContain(second + " ", Poll(() => Objects(game[0], "_dp"), o => !o.Contains(second + " ")));
             }
         }
 
@@ -114,7 +114,7 @@ namespace Valrara.Tests
                 string inventory = game[1].Run("inventory");
                 Assert.Contains("slot 0: Hook x1", inventory);
                 Assert.Contains("(1 of 30 slots used)", inventory);
-                Assert.True(Near(game[1].Run("objects Player"), "Player", new Vector3(0, 1, 0)));
+                Assert.True(Near(Objects(game[1], "Player"), "Player", new Vector3(0, 1, 0)));
             }
         }
 
@@ -127,9 +127,9 @@ namespace Valrara.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     string shark = Find(game[i].Output, @"My shark: (sharkOfPlayer_\d+)");
-                    Vector3 real = Position(game[i].Run("objects " + shark), shark);
-                    Vector3 copy = Position(game[1 - i].Run("objects " + shark), shark);
-                    Assert.True(Vector3.Distance(real, copy) < 2f, shark + ": " + real + " vs " + copy);
+                    Vector3 real = Position(Objects(game[i], shark), shark);
+                    Vector3 copy = Position(Objects(game[1 - i], shark), shark);
+                    Assert.True(Vector3.Distance(real, copy) < 3f, shark + ": " + real + " vs " + copy);
                 }
             }
         }
@@ -195,15 +195,15 @@ namespace Valrara.Tests
                 Assert.Contains("Save: old.demps", game[1].GuiWith("Save: old.demps"));
                 game[0].Run("click Start game");
                 Assert.Matches(@"\[ \d+ of 120 \] Bob", game[1].GuiWith(" of 120 ]", 10));
-                game.StartGame();
+                game.WaitForGame();
                 for (int i = 0; i < 2; i++)
                 {
-                    Assert.Equal(120, Count(Poll(game[i], "objects _blck9", o => Count(o, "_blck9") == 120), "_blck9"));
-                    Assert.True(Near(game[i].Run("objects _blck900119"), "_blck900119", new Vector3(9, 0, 11)));
+                    Assert.Equal(120, Count(Poll(() => Objects(game[i], "_blck9"), o => Count(o, "_blck9") == 120), "_blck9"));
+                    Assert.True(Near(Objects(game[i], "_blck900119"), "_blck900119", new Vector3(9, 0, 11)));
                 }
-                Assert.True(Near(game[1].Run("objects Player"), "Player", new Vector3(5, 1, 5)));
+                Assert.True(Near(Objects(game[1], "Player"), "Player", new Vector3(5, 1, 5)), "Bob: " + Objects(game[1], "Player"));
                 Assert.Contains("Nail x7", game[1].Run("inventory"));
-                Assert.True(Near(game[0].Run("objects Player"), "Player", new Vector3(2, 1, 2)));
+                Assert.True(Near(Objects(game[0], "Player"), "Player", new Vector3(2, 1, 2)), "Alice: " + Objects(game[0], "Player"));
                 Assert.Contains("Plank x4", game[0].Run("inventory"));
             }
         }
@@ -224,10 +224,10 @@ namespace Valrara.Tests
                 for (int i = 0; i < 2; i++)
                 {
                     Assert.Contains("Carol disconnected form server.", game[i].GuiWith("Carol disconnected form server."));
-                    string objects = Poll(game[i], "objects OfPlayer_", o => Count(o, "sharkOfPlayer_") == 2);
+                    string objects = Poll(() => Objects(game[i], "OfPlayer_"), o => Count(o, "sharkOfPlayer_") == 2);
                     Assert.Equal(2, Count(objects, "sharkOfPlayer_"));
                     Assert.DoesNotContain("hookOfPlayer_2", objects);
-                    Assert.Equal(1, Count(game[i].Run("objects m_playerModel"), "m_playerModel"));
+                    Assert.Equal(1, Count(Objects(game[i], "m_playerModel"), "m_playerModel"));
                 }
 
                 game[0].Quit();

@@ -15,7 +15,7 @@ namespace Valrara.Tests
 
         static string Host(GameHostProcess host, string nickname, int port, string gameName = null)
         {
-            host.ToMainMenu(nickname);
+            if (nickname != null) host.ToMainMenu(nickname);
             host.Run("click Host");
             host.GuiWith("<Game name");
             if (gameName != null) host.Run("type \"Game name\" " + gameName);
@@ -96,7 +96,7 @@ namespace Valrara.Tests
                 Assert.Contains("Testing network connection capabilities.", host.Run("click Test client connection.", "gui"));
                 host.GuiWith("Done testing!");
                 host.Run("click Back");
-                Host(host, "Alice", GameHostProcess.FreePort());
+                Host(host, null, GameHostProcess.FreePort());
                 host.Run("click Test server connection.");
                 gui = host.GuiWith("Done testing!").Replace("\r", "");
                 Assert.Matches("NAT Status: \n(NAT not needed\\.|When starting a server the NAT feature should be enabled!)", gui);
@@ -188,6 +188,7 @@ namespace Valrara.Tests
                 Assert.Matches("(?m)^1/\\d+$", gui);
                 Assert.Contains("Alice", gui);
                 Assert.Contains("v1.02d_dev", gui);
+                Assert.Matches("(?m)^\\d+ ms$", gui);
                 client.Run("click Back");
                 Assert.Contains("[Direct]", client.GuiWith("[Direct]"));
                 client.Run("click Browser");
@@ -212,7 +213,7 @@ namespace Valrara.Tests
                 Assert.Matches(" Bob +\\d+ ms", gui);
                 Assert.Contains(" Bob  [You]", client.GuiWith(" Bob  [You]"));
                 client.Run("click Change color", "slider R 0.5", "slider G 0", "click Accept");
-                Assert.Contains(" Bob  ", host.GuiWith("(color 0.50 0.00 1.00)"));
+                Assert.Matches(" Bob +\\d+ ms \\(color 0.50 0.00 1.00\\)", host.GuiWith("(color 0.50 0.00 1.00)"));
                 Directory.CreateDirectory(Path.Combine(host.Folder, "valrara", "save"));
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "old.demps"), "");
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "notes.txt"), "");

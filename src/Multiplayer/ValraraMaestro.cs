@@ -182,9 +182,9 @@ namespace Valrara.Multiplayer
             // only takes over the global reference.
             if(m_isInitialized == false)
             {
+                Data.ValraraConfiguration.Load(); //Loaded first: the logs collector reads m_clearLogs.
                 m_logsCollector = gameObject.AddComponent<LogsCollector>(); //Add logs collector.
                 gameObject.AddComponent<Dev.Console.ServerConsole>().InitConsole(); //Add dev console.
-                Data.ValraraConfiguration.Load();
                 //Initialize here everything what is global for maestro!!!
                 MasterServer.ClearHostList();
                 MasterServer.RequestHostList(m_hostNamespace);

@@ -84,6 +84,11 @@ namespace Valrara.Multiplayer.Player
                     _objectFromPool.transform.position = position;
                     _drop = _objectFromPool.GetComponent<PickupItem>();
                     _drop.amount = amount;
+                    // The host times every drop out, so its copy is a drop of the game too.
+                    if (Network.isServer && _objectFromPool.GetComponent<DropItem>() == null)
+                    {
+                        _objectFromPool.AddComponent<DropItem>();
+                    }
                     Collider _collider = _objectFromPool.GetComponent<Collider>();
                     if (_collider != null)
                     {
