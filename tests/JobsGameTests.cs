@@ -1,9 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Numerics;
 using System.Runtime.Serialization.Formatters.Binary;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Valrara.Multiplayer.Data;
 using Xunit;
@@ -67,14 +67,14 @@ namespace Valrara.Tests
             using (var game = Start("Alice", "Bob"))
             {
                 string placed = game[0].Run("place Floor 0 0 2", "place Wall 1 0 2", "place Chest 2 0 2");
-                string[] blocks = System.Text.RegularExpressions.Regex.Matches(placed, @"placed \w+ (_blck\d+)").Select(m => m.Groups[1].Value).ToArray();
+                string[] blocks = Regex.Matches(placed, @"placed \w+ (_blck\d+)").Select(m => m.Groups[1].Value).ToArray();
                 string seen = Poll(() => Objects(game[1], "_blck"), o => Count(o, "_blck") == 3);
                 for (int i = 0; i < 3; i++)
                     Assert.True(Near(seen, blocks[i], new Vector3(i, 0, 2)), seen);
 
                 game[1].Run("destroy " + blocks[0], "bite " + blocks[1]);
                 seen = Poll(() => Objects(game[0], "_blck"), o => Count(o, "_blck") == 1);
-                Assert.Equal(new[] { blocks[2] }, System.Text.RegularExpressions.Regex.Matches(seen, @"(_blck\d+)").Select(m => m.Value));
+                Assert.Equal(new[] { blocks[2] }, Regex.Matches(seen, @"(_blck\d+)").Select(m => m.Value));
 
                 string chest = blocks[2];
                 Assert.Contains("is open", game[1].Run("use " + chest, "wait 0.2"));

@@ -515,9 +515,10 @@ namespace Valrara.Multiplayer
 
             // Spawn player
             DebugPlus.Log("LoadValraraSave. Process [PlayerArray: " + m_valrara.m_player.Count + " ]");
-            if (m_valrara.m_player.Count >= 1)
+            // Each player takes the saved entry of its own nickname.
+            ValraraGameSave_Player _player = m_valrara.m_player.Find(p => p != null && p.m_nickName == ValraraInitializedPlayer.u_playerNickname);
+            if (_player != null)
             {
-                ValraraGameSave_Player _player = m_valrara.m_player[0];
                 ValraraInitializedPlayer.r_initializedPlayer.transform.localPosition = _player.m_position.ToVector3();
                 ValraraInitializedPlayer.r_initializedPlayer.transform.localRotation = Quaternion.Euler(_player.m_rotation.ToVector3());
                 for (int i = 0; i < _player.m_items.Count; i++)

@@ -146,6 +146,8 @@ public static class Program
                 case "expire":
                     {
                         GameObject go = Find(a[0]);
+                        if (go.GetComponent<DropItem>() == null)
+                            throw new Exception(a[0] + " has no time-out here");
                         ValraraMaestro.m_maestro.OnDropTimeOut(go.GetComponent<DropItem>());
                         PickupItem pi = go.GetComponent<PickupItem>();
                         PoolManager.singleton.ReturnToPool(pi.iItem.index, go);

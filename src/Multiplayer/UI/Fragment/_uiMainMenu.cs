@@ -123,6 +123,9 @@ namespace Valrara.Multiplayer.UI.Fragment
             GUI.skin.box.fontStyle = FontStyle.Bold;
             GUILayout.Box("Your nickname contains banned word.", GUILayout.Height(30));
           }
+          // A disconnect reason set while leaving a game stays shown here until a button clears it.
+          if (!string.IsNullOrEmpty(m_connectHelpText))
+            GUILayout.Box(m_connectHelpText);
           GUILayout.Space(10);
 
           if (GUILayout.Button("Host", GUILayout.Height(45)))
