@@ -199,6 +199,29 @@ namespace Valrara.Tests
         }
 
         [Fact]
+        public void BrowserConnectFailureShowsItsNoticeUntilOk()
+        {
+            int port = GameHostProcess.FreePort();
+            string master = NewMaster();
+            using (var host = new GameHostProcess(master))
+            using (var client = new GameHostProcess(master))
+            {
+                host.ToMainMenu("Alice");
+                host.Run("click Host");
+                host.GuiWith("<Game name");
+                host.Run("type \"Game name\" Locked raft", "type Password secret", "type Port " + port, "click Host");
+                host.GuiWith("successfully registered");
+                client.ToMainMenu("Bob");
+                client.Run("click Connect", "click Browser");
+                client.GuiWith(" ms\n");
+                client.Run("click Connect", "type \"Enter password\" wrong", "click Connect 2");
+                Assert.Contains("Failed to connect < Locked raft > : \n\nInvalidPassword", client.GuiWith("InvalidPassword"));
+                client.Run("click OK");
+                Assert.DoesNotContain("Failed to connect", client.Run("gui"));
+            }
+        }
+
+        [Fact]
         public void Job09_LobbyShowsPlayersColorSavesAndDisconnects()
         {
             int port = GameHostProcess.FreePort();

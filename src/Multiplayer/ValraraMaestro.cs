@@ -551,7 +551,10 @@ namespace Valrara.Multiplayer
 		    ValraraInitializedPlayer._connectingToServer = false;
 		    if(UI.Fragment._uiMainBrowser.m_targetConnectionData != null)
 		    {
+			    // The failure notice names the target game, so the target is kept past ToDefault.
+			    HostData _target = UI.Fragment._uiMainBrowser.m_targetConnectionData;
 			    UI.Fragment._uiMainBrowser.ToDefault();
+			    UI.Fragment._uiMainBrowser.m_targetConnectionData = _target;
 			    UI.Fragment._uiMainBrowser.m_failedConnectionMessage = error.ToString();
 		    }
 		    else
