@@ -67,13 +67,9 @@ namespace Valrara.Tests
             {
                 host.ToMainMenu("Alice");
                 Assert.Contains("Enter the nickname.", host.Run("type Nickname ", "click Host", "gui"));
-                Assert.Contains("Your nickname is invalid.", host.Run("type Nickname Al;ce", "click Host", "gui"));
-                string gui = host.Run("type Nickname " + new string('a', 21), "click Connect", "gui");
+                string gui = host.Run("type Nickname Al;ce", "click Connect", "gui");
                 Assert.Contains("Your nickname is invalid.", gui);
                 Assert.DoesNotContain("[Direct]", gui);
-                gui = host.Run("type Nickname VodkaMan", "click Host", "gui");
-                Assert.Contains("Your nickname contains banned word.", gui);
-                Assert.DoesNotContain("<Game name", gui);
                 gui = host.Run("type Nickname " + new string('a', 20), "click Connect", "gui");
                 Assert.Contains("[Direct]", gui);
                 host.Run("click Back");

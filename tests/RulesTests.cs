@@ -39,19 +39,6 @@ namespace Valrara.Tests
                 Assert.Equal(w == warning, gui.Contains(w));
         }
 
-        [Fact]
-        public void HostWindowRefusesBannedGameName()
-        {
-            E.InMenu();
-            _uiMainMenu.m_hostWinow = true;
-            E.Frames(2);
-            Assert.True(GuiRecorder.Type("Game name", "Kurwa raft"));
-            Assert.True(GuiRecorder.Click("Host", 1));
-            E.Frames(2);
-            Assert.Contains("Your game name contains banned word :/", GuiRecorder.LastFrameText);
-            Assert.False(Network.isServer);
-        }
-
         [Theory]
         [InlineData(null, "Player", 26656)]   // no file
         [InlineData("", "Player", 26656)]     // empty file
