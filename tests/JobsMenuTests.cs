@@ -220,13 +220,9 @@ namespace Valrara.Tests
         [Fact]
         public void Job09_LobbyShowsPlayersColorSavesAndDisconnects()
         {
-            int port = GameHostProcess.FreePort();
-            string master = NewMaster();
-            using (var host = new GameHostProcess(master))
-            using (var client = new GameHostProcess(master))
+            using (var game = new JobsGame(null, "Alice", "Bob"))
             {
-                Host(host, "Alice", port);
-                Join(client, "Bob", port);
+                GameHostProcess host = game[0], client = game[1];
                 string gui = host.GuiWith("Bob connected to server.");
                 Assert.Contains("Alice  [Host] [You]", gui);
                 Assert.Matches(" Bob +\\d+ ms", gui);
@@ -250,20 +246,15 @@ namespace Valrara.Tests
         [Fact]
         public void Job10_ChatSendsToAllAndHostGives()
         {
-            int port = GameHostProcess.FreePort();
-            string master = NewMaster();
-            using (var host = new GameHostProcess(master))
-            using (var client = new GameHostProcess(master))
+            using (var game = new JobsGame(null, "Alice", "Bob"))
             {
-                Host(host, "Alice", port);
-                Join(client, "Bob", port);
-                host.GuiWith("Bob connected to server.");
+                GameHostProcess host = game[0], client = game[1];
                 Chat(client, "hello there");
                 Assert.Contains("(You) [Bob]: hello there", client.GuiWith("[Bob]: hello there"));
                 string gui = host.GuiWith("[Bob]: hello there");
                 Assert.DoesNotContain("(You) [Bob]", gui);
                 Assert.Contains("== //Chat as Alice ==", gui);
-                host.Run("click Start game", "wait 2");
+                game.StartGame();
                 Chat(host, "/give 5 2");
                 Assert.Contains("Host gives 2 Rope to his equipment.", client.GuiWith("Host gives 2 "));
                 Assert.Contains("Rope x2", host.Run("inventory"));
