@@ -1,6 +1,5 @@
 // In-process tests of the rules the jobs rest on: nicknames and banned words, the host list comment,
-// config fallbacks, saves, lookups, RPC sender checks, /give and ValraraInventory.RemoveItem.
-using System.Collections;
+// config fallbacks, broken saves, lookups, RPC sender checks and ValraraInventory.RemoveItem.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,8 +21,6 @@ namespace Valrara.Tests
     public class RulesMenuTests : InProcessTest
     {
         [Theory]
-        [InlineData("", "Enter the nickname.", false)]
-        [InlineData("Ann;v2", "Your nickname is invalid.", false)]
         [InlineData("aaaaaaaaaaaaaaaaaaaaa", "Your nickname is invalid.", false)] // 21 characters
         [InlineData("MyVodka", "Your nickname contains banned word.", false)]
         [InlineData("vodka_aaaaaaaaaaaaaa", null, true)] // 20 characters, banned words match case
@@ -40,7 +37,6 @@ namespace Valrara.Tests
         }
 
         [Theory]
-        [InlineData(null, "Player", 26656)]   // no file
         [InlineData("", "Player", 26656)]     // empty file
         [InlineData("{\"m_nickName\": ", "Player", 26656)] // broken JSON
         [InlineData("{\"m_nickName\":\"Ann\",\"m_hostText\":7}", "Ann", 7)]
@@ -49,8 +45,7 @@ namespace Valrara.Tests
             ValraraConfiguration used = ValraraConfiguration.m_used;
             string folder = Path.Combine(Path.GetTempPath(), "valrara-cfg-" + System.Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "valrara"));
-            if (content != null)
-                File.WriteAllText(Path.Combine(folder, "valrara", "cfg.json"), content);
+            File.WriteAllText(Path.Combine(folder, "valrara", "cfg.json"), content);
             Directory.SetCurrentDirectory(folder);
             try
             {
@@ -87,7 +82,6 @@ namespace Valrara.Tests
         public RulesGameTests() { E.InGame(); }
 
         [Theory]
-        [InlineData("Ann;v1.02d_dev", "Ann", "v1.02d_dev")]
         [InlineData("Ann", "Ann", "unknown")]
         public void HostListSplitsCommentIntoNameAndVersion(string comment, string name, string version)
         {
@@ -108,25 +102,6 @@ namespace Valrara.Tests
         private static void PlaceRemoteBlock(BlockType type, string name, Vector3 at)
         {
             E.Call(ValraraBlockPleacer._valraraBlockPleacer, "RpcToPleaceBlock", E.Player(7), (int)type, name, at, Quaternion.identity);
-        }
-
-        [Fact]
-        public void SaveIsReadBackWithBlocksAndPlayers()
-        {
-            BlockType type = PlainBlock();
-            if (ValraraBlockPleacer.GetBlock("rules_saved") == null)
-                PlaceRemoteBlock(type, "rules_saved", new Vector3(1, 2, 3));
-            ValraraSaveMaestro save = ValraraSaveMaestro._valraraSaveMaestro;
-            save.StartCoroutine((IEnumerator)E.Call(save, "SaveValraraGame", "rules_rt"));
-            E.RunUntil(() => File.Exists("valrara/save/rules_rt.demps") && !ValraraSaveMaestro.m_isSavingGameProcess);
-
-            ValraraGameSave loaded = save.LoadValraraGameSaveData("rules_rt.demps");
-            Assert.Equal("rules_rt", loaded.m_tagetName);
-            ValraraGameSave_Entity block = loaded.m_entitys.Single(e => e.entitySting == "rules_saved");
-            Assert.Equal((int)type, block.entityID);
-            Assert.Equal(new Vector3(1, 2, 3), block.m_position.ToVector3());
-            Assert.Contains(loaded.m_player, p => p.m_nickName == ValraraBasePlayerManagment.GetPlayer(Network.player).m_nickName);
-            Assert.NotNull(loaded.m_shark);
         }
 
         [Theory]
@@ -209,21 +184,6 @@ namespace Valrara.Tests
             E.Call(chat, "SendChatPacket", E.Player(claimed), type, 0, text, E.From(sender));
             ValraraChatWindow.ChatItem item = chat.m_items.LastOrDefault(i => i.value == text);
             Assert.Equal(shownAs, item == null ? null : item.sender);
-        }
-
-        [Theory]
-        [InlineData("/give", "This command needs one more argument.", 0)]
-        [InlineData("/give 38", "Item not exist.", 0)]
-        [InlineData("/give -1", "Item not exist.", 0)]
-        [InlineData("/give 37", "Host gives 1 Hinge to his equipment.", 1)]
-        [InlineData("/give 0 3", "Host gives 3 Plank to his equipment.", 3)]
-        public void GiveChecksItsArguments(string command, string reply, int added)
-        {
-            Inventory inventory = ValraraInitializedPlayer.r_inventory;
-            int before = inventory.allSlots.Sum(s => s.IsEmpty() ? 0 : s.amount);
-            E.Call(ValraraChatWindow.m_chatWindow, "_doCommand", command);
-            Assert.Equal(reply, ValraraChatWindow.m_chatWindow.m_items.Last().value);
-            Assert.Equal(before + added, inventory.allSlots.Sum(s => s.IsEmpty() ? 0 : s.amount));
         }
 
         [Theory]

@@ -38,10 +38,6 @@ public class PlayerStats : MonoBehaviour
 
     // Full health, food and water.
     public void Start() { health = hunger = thirst = maxValue; }
-
-    public bool IsDead { get { return health <= 0; } }
-
-    public void Damage(float amount) { health = Mathf.Clamp(health - amount, 0f, maxValue); }
 }
 
 public class MouseLook : MonoBehaviour
@@ -93,16 +89,11 @@ public class SingletonGeneric<T> : MonoBehaviour where T : MonoBehaviour
     protected virtual void Awake() { Singleton = this as T; }
 }
 
-// No sound can play here; the manager keeps what it was asked to play last.
+// No sound can play here.
 public class SoundManager : SingletonGeneric<SoundManager>
 {
-    public string lastSound = string.Empty;
-    public int soundsPlayed;
-
     public void PlaySound(string soundName, float volume = 1f, float pitch = 1f)
     {
-        lastSound = soundName;
-        soundsPlayed++;
     }
 
     public void PlaySoundCopy(string soundName, Vector3 position, bool randomPitch, float minPitch, float maxPitch)

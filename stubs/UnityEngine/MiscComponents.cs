@@ -23,7 +23,6 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
 
         public Material() { }
-        public Material(Material source) { color = source.color; name = source.name; }
     }
 
     public class Renderer : Component
@@ -43,11 +42,8 @@ namespace UnityEngine
 
         public void SetFloat(string name, float value) { m_parameters[name] = value; }
         public void SetBool(string name, bool value) { m_parameters[name] = value; }
-        public void SetInteger(string name, int value) { m_parameters[name] = value; }
         public void SetTrigger(string name) { m_parameters[name] = true; }
         public float GetFloat(string name) { return Get<float>(name); }
-        public bool GetBool(string name) { return Get<bool>(name); }
-        public int GetInteger(string name) { return Get<int>(name); }
 
         // A blank model has no humanoid skeleton.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId) { return null; }
@@ -77,9 +73,7 @@ namespace UnityEngine
 
     public class ParticleSystem : Component
     {
-        public bool isPlaying { get; private set; }
-
-        public void Play() { isPlaying = true; }
+        public void Play() { }
     }
 
     public enum HumanBodyBones { RightLowerArm = 16, RightHand = 18 }

@@ -224,11 +224,6 @@ namespace Valrara.Multiplayer.Player
                     return;
                 }
                 Inventory _inventory = _chest.inventoryReference;
-                if (slot < 0 || slot >= _inventory.allSlots.Count)
-                {
-                    DebugPlus.LogError("Wrong slot (RpcSendToWriteChestItem) <" + chest + "> (" + slot + ")");
-                    return;
-                }
                 Slot _slot = _inventory.allSlots[slot];
                 if (action == 0)
                 {

@@ -11,16 +11,11 @@ namespace Valrara.Multiplayer.Player.Hook
     /// </summary>
     public class ValraraHook : MonoBehaviour
     {
-        public static ValraraHook _valraraHook { get; private set; }
-        public NetworkView m_networkView { get; private set; }
-
         internal static Dictionary<NetworkPlayer, Transform> m_hooks = new Dictionary<NetworkPlayer, Transform>();
         public static ValraraItemCollector m_itemCollector { get; private set; }
 
         private void Awake()
         {
-            _valraraHook = this;
-            m_networkView = GetComponent<NetworkView>();
             DebugPlus.Log("ValraraHook Ready!");
             return;
         }
@@ -31,18 +26,9 @@ namespace Valrara.Multiplayer.Player.Hook
         public static void MakeHookForPlayer(NetworkPlayer _player)
         {
             __tryToDestroyPlayerHook(_player);
-            Transform _hook;
-            GameObject _asset = (GameObject)ValraraResourcesLoader.getAsset("m_hookModel");
-            if (_asset != null)
-            {
-                _hook = ((GameObject)Instantiate(_asset)).transform;
-            }
-            else
-            {
-                _hook = GameObject.CreatePrimitive(PrimitiveType.Capsule).transform;
-                _hook.GetComponent<CapsuleCollider>().enabled = false;
-                _hook.localScale = new Vector3(0.1f, 0.2f, 0.1f);
-            }
+            Transform _hook = GameObject.CreatePrimitive(PrimitiveType.Capsule).transform;
+            _hook.GetComponent<CapsuleCollider>().enabled = false;
+            _hook.localScale = new Vector3(0.1f, 0.2f, 0.1f);
             _hook.name = "hookOfPlayer_" + _player.ToString();
             if (_player == Network.player)
             {

@@ -24,8 +24,6 @@ namespace Valrara.Multiplayer.Player.Movment
             }
             ValraraMovment.ViewData.MovmentState _state = m_myViewData.m_movmentState;
             m_animator.SetBool("move", _state != ValraraMovment.ViewData.MovmentState.IDLE);
-            m_animator.SetBool("swim", _state == ValraraMovment.ViewData.MovmentState.SWIM);
-            m_animator.SetBool("sprint", _state == ValraraMovment.ViewData.MovmentState.SPRINT);
             float _velY = 0f;
             if (m_myViewData.m_movmentSubState01 == ValraraMovment.ViewData.MovmentSubState.FORWARD)
             {
@@ -35,17 +33,7 @@ namespace Valrara.Multiplayer.Player.Movment
             {
                 _velY = -1f;
             }
-            float _velX = 0f;
-            if (m_myViewData.m_movmentSubState02 == ValraraMovment.ViewData.MovmentSubState.LEFTSIDE)
-            {
-                _velX = -1f;
-            }
-            else if (m_myViewData.m_movmentSubState02 == ValraraMovment.ViewData.MovmentSubState.RIGHTSIDE)
-            {
-                _velX = 1f;
-            }
             m_animator.SetFloat("vely", _velY);
-            m_animator.SetFloat("velx", _velX);
             return;
         }
     }
