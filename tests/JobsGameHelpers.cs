@@ -95,7 +95,18 @@ namespace Valrara.Tests
         /// <summary>The position printed by `objects` for the object of that name (NaN if absent).</summary>
         public static Vector3 Position(string objects, string name)
         {
-            Match m = Regex.Match(objects, "^" + Regex.Escape(name) + @" \((\S+), (\S+), (\S+)\)", RegexOptions.Multiline);
+            return Read(objects, name, "");
+        }
+
+        /// <summary>The rotation (Euler angles) printed by `objects` for the object of that name (NaN if absent).</summary>
+        public static Vector3 Rotation(string objects, string name)
+        {
+            return Read(objects, name, @"\(\S+, \S+, \S+\) rotation ");
+        }
+
+        private static Vector3 Read(string objects, string name, string before)
+        {
+            Match m = Regex.Match(objects, "^" + Regex.Escape(name) + " " + before + @"\((\S+), (\S+), (\S+)\)", RegexOptions.Multiline);
             if (!m.Success)
                 return new Vector3(float.NaN);
             Func<int, float> f = i => float.Parse(m.Groups[i].Value, System.Globalization.CultureInfo.InvariantCulture);

@@ -36,8 +36,9 @@ namespace Valrara.Tests
             using (var game = Start("Alice", "Bob"))
             {
                 game[0].Run("move 3 1 4", "turn 90");
-                string seen = Poll(() => Objects(game[1], "m_playerModel"), o => Near(o, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)));
+                string seen = Poll(() => Objects(game[1], "m_playerModel"), o => Near(o, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)) && Rotation(o, "m_playerModel(Clone)").Y == 90);
                 Assert.True(Near(seen, "m_playerModel(Clone)", new Vector3(3, 0.25f, 4)), seen);
+                Assert.Equal(new Vector3(0, 90, 0), Rotation(seen, "m_playerModel(Clone)"));
             }
         }
 
@@ -50,7 +51,10 @@ namespace Valrara.Tests
                 string plank = Find(hosts, @"(_ofp\d+) ");
                 Assert.Contains(plank + " ", Poll(() => Objects(game[1], "_ofp"), o => o.Contains(plank + " ")));
 
-                game[1].Run("hook " + plank, "wait 0.2", "reel");
+                Vector3 before = Position(Objects(game[1], plank), plank);
+                game[1].Run("hook " + plank, "wait 0.2");
+                Assert.True(Vector3.Distance(before, Position(Objects(game[1], plank), plank)) < 2, "hooked plank moved away");
+                game[1].Run("reel");
                 Assert.Contains("(1 of 30 slots used)", game[1].Run("inventory"));
                 Assert.DoesNotContain(plank + " ", Poll(() => Objects(game[0], "_ofp"), o => !o.Contains(plank + " ")));
 
@@ -66,11 +70,12 @@ namespace Valrara.Tests
         {
             using (var game = Start("Alice", "Bob"))
             {
-                string placed = game[0].Run("place Floor 0 0 2", "place Wall 1 0 2", "place Chest 2 0 2");
+                string placed = game[0].Run("place Floor 0 0 2", "place Wall 1 0 2 90", "place Chest 2 0 2");
                 string[] blocks = Regex.Matches(placed, @"placed \w+ (_blck\d+)").Select(m => m.Groups[1].Value).ToArray();
                 string seen = Poll(() => Objects(game[1], "_blck"), o => Count(o, "_blck") == 3);
                 for (int i = 0; i < 3; i++)
                     Assert.True(Near(seen, blocks[i], new Vector3(i, 0, 2)), seen);
+                Assert.Equal(new Vector3(0, 90, 0), Rotation(seen, blocks[1]));
 
                 game[1].Run("destroy " + blocks[0], "bite " + blocks[1]);
                 seen = Poll(() => Objects(game[0], "_blck"), o => Count(o, "_blck") == 1);
@@ -100,6 +105,7 @@ namespace Valrara.Tests
                 game[0].Run("expire " + first);
                 Assert.DoesNotContain(first + " ", Poll(() => Objects(game[1], "_dp"), o => !o.Contains(first + " ")));
                 game[1].Run("pickup " + second);
+                Assert.Contains("no object " + second, game[1].Run("pickup " + second));
                 Assert.DoesNotContain(second + " ", Poll(() => Objects(game[0], "_dp"), o => !o.Contains(second + " ")));
             }
         }
@@ -146,6 +152,8 @@ namespace Valrara.Tests
 
                 string moved = game[0].Run("axis Vertical 1", "wait 0.5", "axis Vertical 0", "objects Camera");
                 Assert.True(Position(moved, "Main Camera(Clone)").Z > 2, moved);
+                string turned = game[0].Run("axis \"Mouse X\" 1", "wait 0.3", "axis \"Mouse X\" 0", "objects Camera");
+                Assert.True(Rotation(turned, "Main Camera(Clone)").Y > 10, turned);
 
                 string back = game[0].Run("key F10", "wait 0.2", "objects Camera", "gui");
                 Assert.True(Near(back, "Main Camera", new Vector3(0, 1.6f, 0)), back);
@@ -157,7 +165,7 @@ namespace Valrara.Tests
         [Fact]
         public void Job19_HostSavesEveryPlayerAndBlock()
         {
-            using (var game = Start("Alice", "Bob"))
+            using (var game = Start("Alice", "Bob", "Carol"))
             {
                 string floor = Find(game[0].Run("place Floor 0 0 2", "give Plank 4"), @"placed \w+ (_blck\d+)");
                 game[1].Run("give Nail 7");
@@ -165,11 +173,13 @@ namespace Valrara.Tests
                 game[0].Run("pause on", "wait 0.2", "type \"Save name\" mysave", "wait 0.1", "click Save game");
                 Assert.Contains("A host saved the game.", game[1].GuiWith("A host saved the game."));
                 Assert.Contains("A host saved the game.", game[0].GuiWith("A host saved the game."));
+                game[0].Run("click Save game", "wait 3"); // a second round waits for every client again and saves once
+                Assert.Equal(2, Count(game[0].Run("gui"), "A host saved the game."));
 
                 ValraraGameSave save;
                 using (var file = File.OpenRead(Path.Combine(game[0].Folder, "valrara", "save", "mysave.demps")))
                     save = (ValraraGameSave)new BinaryFormatter().Deserialize(file);
-                Assert.Equal(new[] { "Alice", "Bob" }, save.m_player.Select(p => p.m_nickName).OrderBy(n => n));
+                Assert.Equal(new[] { "Alice", "Bob", "Carol" }, save.m_player.Select(p => p.m_nickName).OrderBy(n => n));
                 Assert.Contains(save.m_player.Single(p => p.m_nickName == "Bob").m_items, x => x.m_itemID == (int)ItemIndex.Nail && x.m_itemCount == 7);
                 Assert.Contains(save.m_player.Single(p => p.m_nickName == "Alice").m_items, x => x.m_itemID == (int)ItemIndex.Plank && x.m_itemCount == 4);
                 Assert.Equal(new[] { floor }, save.m_entitys.Select(e => e.entitySting));
@@ -208,9 +218,10 @@ namespace Valrara.Tests
             }
         }
 
+        // A save holds the network copy's position, 0.75 below a player standing at y 1.
         private static ValraraGameSave_Player SavedPlayer(string nickname, float at, ItemIndex item, int count)
         {
-            var player = new ValraraGameSave_Player() { m_nickName = nickname, m_position = new ValraraGameSave_Vector3(at, 1, at), m_rotation = new ValraraGameSave_Vector3(0, 0, 0) };
+            var player = new ValraraGameSave_Player() { m_nickName = nickname, m_position = new ValraraGameSave_Vector3(at, 0.25f, at), m_rotation = new ValraraGameSave_Vector3(0, 0, 0) };
             player.m_items.Add(new ValraraGameSave_PlayerInventoryItem() { m_itemID = (int)item, m_itemCount = count });
             return player;
         }
@@ -220,7 +231,7 @@ namespace Valrara.Tests
         {
             using (var game = Start("Alice", "Bob", "Carol"))
             {
-                game[2].Quit();
+                Assert.Contains("<Nickname: Carol>", game[2].Run("menu", "wait 0.5", "gui"));
                 for (int i = 0; i < 2; i++)
                 {
                     Assert.Contains("Carol disconnected form server.", game[i].GuiWith("Carol disconnected form server."));
@@ -233,8 +244,6 @@ namespace Valrara.Tests
                 game[0].Quit();
                 string menu = game[1].GuiWith("[Connect]");
                 Assert.Contains("<Nickname: Bob>", menu);
-                if (!menu.Contains("Disconnected: "))
-                    menu = game[1].Run("click Connect", "wait 0.1", "click Direct", "wait 0.1", "gui");
                 Assert.Contains("Disconnected: ", menu);
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -174,7 +175,8 @@ namespace Valrara.Tests
             using (var client = new GameHostProcess(master))
             {
                 client.ToMainMenu("Bob");
-                client.Run("click Connect", "click Browser");
+                // An address left in the direct-connect field is not the browsed game's.
+                client.Run("click Connect", "click Direct", "type IP nohost:abc", "click Back", "click Browser");
                 client.GuiWith("Sorry, but there is no servers online.");
                 Host(host, "Alice", port, "Browsed raft");
                 host.GuiWith("successfully registered");
@@ -191,6 +193,7 @@ namespace Valrara.Tests
                 client.GuiWith(" ms\n");
                 client.Run("click Connect");
                 Assert.Contains("Alice  [Host]", client.GuiWith("Players in lobby"));
+                Assert.Matches("Ping: \\d+ ms", client.GuiWith("Ping: "));
             }
         }
 
@@ -229,6 +232,9 @@ namespace Valrara.Tests
                 Assert.Contains(" Bob  [You]", client.GuiWith(" Bob  [You]"));
                 client.Run("click Change color", "slider R 0.5", "slider G 0", "click Accept");
                 Assert.Matches(" Bob +\\d+ ms \\(color 0.50 0.00 1.00\\)", host.GuiWith("(color 0.50 0.00 1.00)"));
+                Assert.Contains("[New]", host.Run("click Select save", "gui")); // no valrara/save folder yet
+                Assert.DoesNotContain("Exception", host.Output);
+                host.Run("click Back");
                 Directory.CreateDirectory(Path.Combine(host.Folder, "valrara", "save"));
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "old.demps"), "");
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "notes.txt"), "");
@@ -237,9 +243,15 @@ namespace Valrara.Tests
                 Assert.DoesNotContain("notes.txt", gui);
                 host.Run("click Select");
                 Assert.Contains("Save: old.demps", client.GuiWith("Save: old.demps"));
+                host.Run("click Start game"); // old.demps is empty: the start is cancelled
+                client.GuiWith("Failed to load save: Corrupted file.");
+                Assert.Contains("[Start game]", host.GuiWith("[Start game]", 5));
+                Assert.Contains("[Disconnect]", client.GuiWith("[Disconnect]", 5));
                 client.Run("click Disconnect");
                 Assert.Contains("<Nickname", client.GuiWith("<Nickname"));
                 Assert.Contains("Bob disconnected form server.", host.GuiWith("Bob disconnected"));
+                host.Run("wait 1.5");
+                Assert.Equal(new[] { "notes.txt", "old.demps" }, Directory.GetFiles(Path.Combine(host.Folder, "valrara", "save")).Select(Path.GetFileName).OrderBy(f => f));
             }
         }
 

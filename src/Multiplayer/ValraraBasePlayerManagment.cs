@@ -209,13 +209,14 @@ namespace Valrara.Multiplayer
             if (!Network.isServer) return;
             if (!m_startingTheGame) return;
             Network.maxConnections = ValraraInitializedPlayer.u_hostPlayers;
+            m_startingTheGame = false;
             _valraraBasePlayerManagment.m_networkView.RPC("RpcStartingGame", RPCMode.Others, false);
             return;
         }
         [RPC]
         void RpcStartingGame(bool value)
         {
-            if (m_startingTheGame) return;
+            if (m_startingTheGame && value) return;
             m_startingTheGame = value;
             return;
         }

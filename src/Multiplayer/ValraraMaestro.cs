@@ -542,7 +542,7 @@ namespace Valrara.Multiplayer
 			UI.Fragment._uiLobbyMenu.m_colorB = ValraraConfiguration.m_used.m_myColor.b;
 			//End.
 			m_networkView.RPC("RpcSendMyVersion",RPCMode.Server,Network.player,ValraraInitialize.m_valrara_version);
-			ValraraPingSync.SetUpdate(true,ValraraInitializedPlayer.u_connectText.Split(':')[0]);
+			ValraraPingSync.SetUpdate(true,Network.connections[0].ipAddress);
 	        ConnectGlobal();
         }
         private void OnFailedToConnect(NetworkConnectionError error)

@@ -519,7 +519,8 @@ namespace Valrara.Multiplayer
             ValraraGameSave_Player _player = m_valrara.m_player.Find(p => p != null && p.m_nickName == ValraraInitializedPlayer.u_playerNickname);
             if (_player != null)
             {
-                ValraraInitializedPlayer.r_initializedPlayer.transform.localPosition = _player.m_position.ToVector3();
+                // The save holds the network copy's position, 0.75 below the player (ValraraMovment).
+                ValraraInitializedPlayer.r_initializedPlayer.transform.localPosition = _player.m_position.ToVector3() + new Vector3(0, 0.75f, 0);
                 ValraraInitializedPlayer.r_initializedPlayer.transform.localRotation = Quaternion.Euler(_player.m_rotation.ToVector3());
                 for (int i = 0; i < _player.m_items.Count; i++)
                 {

@@ -37,9 +37,9 @@ public static class GameScenes
             typeof(PlayerStats), typeof(Pickup), typeof(MouseLook));
         playerGo.transform.position = new Vector3(0, 1, 0);
         Make("Main Camera", playerGo.transform, typeof(Camera)).transform.localPosition = new Vector3(0, 0.6f, 0);
-        GameObject hook = Make("Hook", playerGo.transform, typeof(ItemCollector), typeof(ParticleSystem));
+        GameObject hook = Make("Hook", playerGo.transform, typeof(ItemCollector));
         hook.transform.localPosition = new Vector3(0, -1f, 3f);
-        hook.GetComponent<ItemCollector>().pickupParticles = hook.GetComponent<ParticleSystem>();
+        hook.GetComponent<ItemCollector>().pickupParticles = Make("PickupParticles", hook.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
 
         // The game canvas: the player's inventory, the chests' inventories and the (closed) block menu.
         GameObject canvas = Make("_CanvasGame", null, typeof(Canvas), typeof(CanvasHelper));

@@ -107,15 +107,15 @@ public static class Program
                         Report(GuiRecorder.Slider(label, F(a[a.Length - 1])), "no slider " + label);
                         break;
                     }
-                case "key":
+                case "key": Input.PressKey(ParseEnum<KeyCode>(a[0])); break;
+                case "hold": Input.SetKey(ParseEnum<KeyCode>(a[0]), a[1] == "on"); break;
+                case "axis":
                     {
-                        KeyCode k = ParseEnum<KeyCode>(a[0]);
-                        Input.PressKey(k);
-                        GuiRecorder.KeyEvent(k);
+                        string value;
+                        string axis = First(rest, out value);
+                        Input.SetAxis(axis, F(value));
                         break;
                     }
-                case "hold": Input.SetKey(ParseEnum<KeyCode>(a[0]), a[1] == "on"); break;
-                case "axis": Input.SetAxis(a[0], F(a[1])); break;
                 case "move":
                     LocalPlayer().position = new Vector3(F(a[0]), F(a[1]), F(a[2]));
                     Console.WriteLine("player at " + LocalPlayer().position);
@@ -127,7 +127,7 @@ public static class Program
                         Console.WriteLine("player facing " + p.forward);
                         break;
                     }
-                case "place": Place(ParseEnum<BlockType>(a[0]), new Vector3(F(a[1]), F(a[2]), F(a[3]))); break;
+                case "place": Place(ParseEnum<BlockType>(a[0]), new Vector3(F(a[1]), F(a[2]), F(a[3])), a.Length > 4 ? F(a[4]) : 0f); break;
                 case "destroy":
                     {
                         Block block = Find(a[0]).GetComponent<Block>();
@@ -183,7 +183,7 @@ public static class Program
                         for (int i = 1; i < a.Length; i++)
                         {
                             // A floating item of that name, else a new one of that item.
-                            GameObject go = EngineLoop.AllObjects.FirstOrDefault(o => o.name == a[i] && o.GetComponent<PickupItem>() != null);
+                            GameObject go = EngineLoop.AllObjects.FirstOrDefault(o => o != null && o.activeInHierarchy && o.name == a[i] && o.GetComponent<PickupItem>() != null);
                             if (go == null)
                                 go = PoolManager.singleton.GetObjectFromPool(Item(a[i]));
                             go.transform.position = net.transform.position;
@@ -225,6 +225,7 @@ public static class Program
                     break;
                 case "inventory": PrintInventory(); break;
                 case "objects": PrintObjects(rest); break;
+                case "menu": SceneManager.LoadScene("MainMenuScene"); break; // the pause menu's return to the main menu
                 case "quit": Application.Quit(); break;
                 default: Console.WriteLine("unknown command: " + cmd); break;
             }
@@ -239,8 +240,8 @@ public static class Program
         }
     }
 
-    // Builds a block as the game's builder does, then tells the mod.
-    static void Place(BlockType type, Vector3 localPosition)
+    // Builds a block as the game's builder does (turned about Y by the given degrees), then tells the mod.
+    static void Place(BlockType type, Vector3 localPosition, float rotationY)
     {
         BlockMenu menu = GameObject.Find("_CanvasGame").GetComponentInChildren<BlockMenu>(true);
         Block prefab = menu.buildableBlocks.FirstOrDefault(b => b.type == type);
@@ -252,7 +253,7 @@ public static class Program
         GameObject go = UnityEngine.Object.Instantiate(prefab.prefab, Vector3.zero, Quaternion.identity);
         go.transform.SetParent(GameManager.singleton.globalRaftParent);
         go.transform.localPosition = localPosition;
-        go.transform.localRotation = Quaternion.identity;
+        go.transform.localRotation = Quaternion.Euler(0, rotationY, 0);
         Block block = go.GetComponent<Block>();
         block.RefreshOverlapps();
         block.OnFinishedPlacement();
@@ -352,7 +353,7 @@ public static class Program
     {
         foreach (GameObject go in EngineLoop.AllObjects.ToList())
             if (go != null && go.activeInHierarchy && (go.name ?? "").IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0)
-                Console.WriteLine(go.name + " " + go.transform.position);
+                Console.WriteLine(go.name + " " + go.transform.position + " rotation " + go.transform.eulerAngles);
     }
 
     static Transform LocalPlayer()
@@ -365,9 +366,10 @@ public static class Program
         return GameManager.singleton.player.GetComponentsInChildren<ItemCollector>(true).Last(c => c != null);
     }
 
+    // Only objects in the live scene: the player can't touch what is inactive (picked up, reeled in, removed).
     static GameObject Find(string name)
     {
-        GameObject go = EngineLoop.AllObjects.FirstOrDefault(o => o != null && o.name == name);
+        GameObject go = EngineLoop.AllObjects.FirstOrDefault(o => o != null && o.activeInHierarchy && o.name == name);
         if (go == null)
             throw new ArgumentException("no object " + name);
         return go;

@@ -50,11 +50,7 @@ namespace UnityEngine
     public struct NetworkMessageInfo
     {
         internal NetworkPlayer m_Sender;
-        internal double m_TimeStamp;
-        internal NetworkView m_View;
         public NetworkPlayer sender { get { return m_Sender; } }
-        public double timestamp { get { return m_TimeStamp; } }
-        public NetworkView networkView { get { return m_View; } }
     }
 
     public class NetworkView : Behaviour
@@ -301,6 +297,7 @@ namespace UnityEngine
                     s_Pending = null;
                     s_Self = r.ReadPlayer();
                     c.Player = r.ReadPlayer();
+                    c.Player.m_Ip = c.RemoteIp; // the server as this client reaches it
                     isClient = true;
                     s_Conns.Add(c);
                     c.SendPing();
@@ -417,7 +414,7 @@ namespace UnityEngine
                 Debug.LogError("RPC " + name + ": no object with a NetworkView named " + viewName);
                 return;
             }
-            var info = new NetworkMessageInfo { m_Sender = sender, m_TimeStamp = Time.realtimeSinceStartup, m_View = view };
+            var info = new NetworkMessageInfo { m_Sender = sender };
             bool found = false;
             foreach (MonoBehaviour b in view.gameObject.GetComponents<MonoBehaviour>())
             {

@@ -328,7 +328,7 @@ namespace Valrara.Multiplayer.UI.Fragment
         static void _makeSavesList()
         {
             m_saves.Clear();
-            // Directory.GetFiles throws when the directory is missing; nothing here creates it.
+            Directory.CreateDirectory("valrara/save/");
             var files = Directory.GetFiles("valrara/save/");
             for (int i = 0; i < files.Length; i++)
             {

@@ -83,11 +83,12 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
           return;
         ValraraSaveMaestro.m_isSavingGameProcessUI = true;
 
-        // Each player's item list is cleared so a new save never mixes with items from an earlier
-        // round.
+        // Each player's item list and done flag are cleared so a new save never mixes with items
+        // from an earlier round and waits for every client again.
         foreach (var _player in ValraraBasePlayerManagment.m_players)
         {
           _player.m_mapIsSending = false;
+          _player.m_sendingItemsDone = false;
           _player.m_staticItemsList.Clear();
         }
 
