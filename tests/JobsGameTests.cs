@@ -154,6 +154,8 @@ namespace Valrara.Tests
                 Assert.True(Position(moved, "Main Camera(Clone)").Z > 2, moved);
                 string turned = game[0].Run("axis \"Mouse X\" 1", "wait 0.3", "axis \"Mouse X\" 0", "objects Camera");
                 Assert.True(Rotation(turned, "Main Camera(Clone)").Y > 10, turned);
+                string up = game[0].Run("hold Q on", "wait 0.3", "hold Q off", "objects Camera");
+                Assert.True(Position(up, "Main Camera(Clone)").Y > 2, up);
 
                 string back = game[0].Run("key F10", "wait 0.2", "objects Camera", "gui");
                 Assert.True(Near(back, "Main Camera", new Vector3(0, 1.6f, 0)), back);
@@ -204,7 +206,7 @@ namespace Valrara.Tests
                 game[0].Run("click Select save", "wait 0.2", "click Select");
                 Assert.Contains("Save: old.demps", game[1].GuiWith("Save: old.demps"));
                 game[0].Run("click Start game");
-                Assert.Matches(@"\[ \d+ of 120 \] Bob", game[1].GuiWith(" of 120 ]", 10));
+                Assert.Matches(@"\[ \d+ of 122 \] Bob", game[1].GuiWith(" of 122 ]", 10)); // 120 blocks, the shark and Bob
                 game.WaitForGame();
                 for (int i = 0; i < 2; i++)
                 {

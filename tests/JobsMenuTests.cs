@@ -234,7 +234,7 @@ namespace Valrara.Tests
                 Assert.Matches(" Bob +\\d+ ms \\(color 0.50 0.00 1.00\\)", host.GuiWith("(color 0.50 0.00 1.00)"));
                 Assert.Contains("[New]", host.Run("click Select save", "gui")); // no valrara/save folder yet
                 Assert.DoesNotContain("Exception", host.Output);
-                host.Run("click Back");
+                host.Run("click New", "wait 0.2", "click Select save", "wait 0.2", "click Back"); // New with no save selected
                 Directory.CreateDirectory(Path.Combine(host.Folder, "valrara", "save"));
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "old.demps"), "");
                 File.WriteAllText(Path.Combine(host.Folder, "valrara", "save", "notes.txt"), "");
@@ -243,6 +243,8 @@ namespace Valrara.Tests
                 Assert.DoesNotContain("notes.txt", gui);
                 host.Run("click Select");
                 Assert.Contains("Save: old.demps", client.GuiWith("Save: old.demps"));
+                host.Run("click Select save", "wait 0.2", "click \"Select (Loaded)\"", "wait 0.2", "click Back");
+                Assert.DoesNotContain("GUI Error", host.Output);
                 host.Run("click Start game"); // old.demps is empty: the start is cancelled
                 client.GuiWith("Failed to load save: Corrupted file.");
                 Assert.Contains("[Start game]", host.GuiWith("[Start game]", 5));
@@ -274,6 +276,12 @@ namespace Valrara.Tests
                 Assert.Contains("This command needs one more argument.", host.GuiWith("needs one more argument"));
                 Chat(host, "/give 99");
                 Assert.Contains("Item not exist.", host.GuiWith("Item not exist."));
+                Chat(host, "/give abc");
+                gui = host.Run("wait 0.3", "gui");
+                Assert.Equal(2, JobsGame.Count(gui, "Item not exist."));
+                Assert.DoesNotContain("/give abc", gui);
+                Chat(host, "/give 5 x");
+                Assert.Contains("Item count is not a number.", host.GuiWith("not a number"));
             }
         }
 

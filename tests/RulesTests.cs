@@ -1,16 +1,20 @@
-// In-process tests of the rules the jobs rest on: nicknames and banned words, the host list comment,
-// config fallbacks, broken saves, lookups, RPC sender checks and ValraraInventory.RemoveItem.
+// In-process tests of the rules the jobs rest on: nicknames and banned words, the host list comment and
+// ping, config fallbacks, broken saves, save content types, lookups, RPC sender checks, the save button,
+// the camera sent, chest slot changes and ValraraInventory.RemoveItem.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using UnityEngine;
 using Valrara.Multiplayer;
 using Valrara.Multiplayer.Data;
 using Valrara.Multiplayer.Plank;
+using Valrara.Multiplayer.Player.Movment;
 using Valrara.Multiplayer.Player.Pleacer;
 using Valrara.Multiplayer.Shark;
 using Valrara.Multiplayer.UI;
 using Valrara.Multiplayer.UI.Fragment;
+using Valrara.Multiplayer.UI.Fragment.Game;
 using Valrara.Multiplayer.World;
 using Xunit;
 using E = Valrara.Tests.InProcessEngine;
@@ -74,6 +78,18 @@ namespace Valrara.Tests
                 File.WriteAllText("valrara/save/rules_broken.demps", content);
             Assert.Null(ValraraSaveMaestro._valraraSaveMaestro.LoadValraraGameSaveData("rules_broken.demps"));
         }
+
+        [Fact]
+        public void SaveContentFromTheNetworkMakesOnlySaveStructures()
+        {
+            ValraraSaveMaestro saves = ValraraSaveMaestro._valraraSaveMaestro;
+            var player = new ValraraGameSave_Player() { m_nickName = "Ann", m_position = new ValraraGameSave_Vector3(1, 2, 3) };
+            player.m_items.Add(new ValraraGameSave_PlayerInventoryItem() { m_itemID = 6, m_itemCount = 7 });
+            ValraraGameSave_Player back = saves.ByteArrayToObject<ValraraGameSave_Player>(saves.ObjectToByteArray(player));
+            Assert.Equal("Ann", back.m_nickName);
+            Assert.Equal(7, back.m_items.Single().m_itemCount);
+            Assert.Throws<SerializationException>(() => saves.ByteArrayToObject(saves.ObjectToByteArray(new System.Version(1, 2))));
+        }
     }
 
     [Collection("InProcess")]
@@ -92,6 +108,55 @@ namespace Valrara.Tests
             ValraraMaestro.HostPingData data = ValraraMaestro.m_hostData.Single(h => h.m_data.guid == Network.player.guid);
             Assert.Equal(name, data.hostName);
             Assert.Equal(version, data.gameVersion);
+            // Frames back to back: the reply is waited for, however few frames it takes.
+            System.DateTime end = System.DateTime.UtcNow.AddSeconds(10);
+            while (!data.isPinged && !data.failedtoPing && System.DateTime.UtcNow < end)
+                EngineLoop.RunFrame();
+            Assert.True(data.isPinged);
+        }
+
+        [Fact]
+        public void SaveButtonWorksAgainAfterAFailedSave()
+        {
+            var players = (List<RealPlayer>)E.Field(typeof(ValraraBasePlayerManagment), "m_players");
+            RealPlayer host = ValraraBasePlayerManagment.GetPlayer(Network.player);
+            ValraraConfiguration.m_used.m_hostGameName = "rules_resave";
+            Directory.CreateDirectory("valrara/save");
+            File.Delete("valrara/save/rules_resave.demps");
+            players.Remove(host); // the host's lookup finds nothing: the save fails
+            try { E.Call(typeof(_uiPauseMenu), "_startGameButton"); }
+            finally { players.Insert(0, host); }
+            E.Call(typeof(_uiPauseMenu), "_startGameButton");
+            E.RunUntil(() => File.Exists("valrara/save/rules_resave.demps") && !ValraraSaveMaestro.m_isSavingGameProcessUI);
+        }
+
+        [Fact]
+        public void OwnCameraRotationIsSent()
+        {
+            Quaternion look = Quaternion.Euler(20, 0, 0);
+            Camera.main.transform.localRotation = look;
+            E.Frames(3);
+            Assert.Equal(look, ValraraMovment.GetViewData(Network.player).m_cameraRotation);
+        }
+
+        [Fact]
+        public void ChestSlotChangeFindsTheInventoryFromItsTransform()
+        {
+            var inventory = new GameObject("rules_chest_inventory").AddComponent<Inventory>();
+            var slot = new GameObject("rules_slot").AddComponent<Slot>();
+            slot.transform.SetParent(inventory.transform);
+            System.Reflection.PropertyInfo open = typeof(ValraraChest).GetProperty("iChaveOpenChest");
+            open.SetValue(null, true);
+            try
+            {
+                ValraraMaestro.m_maestro.OnInventorySlotChange(new ValraraSlotData() { m_inventoryTransform = inventory.transform, m_slot = slot.transform,
+                    m_targetItem = Inventory.GetItemOfType(ItemIndex.Nail), m_targetAmmount = 1 });
+            }
+            finally
+            {
+                open.SetValue(null, false);
+                Object.Destroy(inventory.gameObject);
+            }
         }
 
         private static BlockType PlainBlock()

@@ -157,7 +157,7 @@ namespace Valrara.Multiplayer
                 RealPlayer fp = null;
                 foreach (RealPlayer item in m_players)
                 {
-                    if (!item.m_sendingItemsDone)
+                    if (!item.m_sendingItemsDone && (object)item != (object)GetPlayer(Network.player))
                     {
                         fp = item;
                     }

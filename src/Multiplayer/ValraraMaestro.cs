@@ -139,7 +139,10 @@ namespace Valrara.Multiplayer
                 DebugPlus.Log("HostDataPing[" + i + "]: " + hostData.ip[i]);
                 Ping pinger = new Ping(hostData.ip[i]);
                 yield return pinger;
-                yield return pinger.isDone;
+                // The reply is waited for up to two seconds; an address silent that long is skipped.
+                float _pingStart = Time.time;
+                while (!pinger.isDone && Time.time < _pingStart + 2f)
+                    yield return null;
                 // The entry is looked up again after every wait because a new refresh may have
                 // cleared m_hostData; a null result means this host is gone and the coroutine
                 // stops without writing.
@@ -1201,9 +1204,11 @@ namespace Valrara.Multiplayer
                     //Get target slot
                     int targetSlot = 0;
                     // The slot index is what is sent; if the slot is not found, index 0 is used.
-                    for(int i=0;i<data.m_targetInventory.allSlots.Count;i++)
+                    // Without the inventory itself, the one on the inventory transform is searched.
+                    Inventory _inventory = data.m_targetInventory != null ? data.m_targetInventory : data.m_inventoryTransform.GetComponent<Inventory>();
+                    for(int i=0;i<_inventory.allSlots.Count;i++)
                     {
-                        if(data.m_targetInventory.allSlots[i].transform == data.m_slot)
+                        if(_inventory.allSlots[i].transform == data.m_slot)
                         {
                             targetSlot = i;
                         }

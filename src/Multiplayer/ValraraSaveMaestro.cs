@@ -420,6 +420,7 @@ namespace Valrara.Multiplayer
             {
                 DebugPlus.LogError("Fatal to load game data <ValraraBlockPleacer.m_blockPleacer == null>");
                 Application.Quit();
+                yield break;
             }
 
             // ##################################### Restore state of the game for host #########################################
@@ -552,7 +553,7 @@ namespace Valrara.Multiplayer
                 onDone.Invoke();
         }
 
-        // Convent array bytes to any serialized class
+        // Convent array bytes to a save structure class; the bytes come from the network, so no other type is made
         public T ByteArrayToObject<T>(byte[] arrayBytes)
         {
             return (T)ByteArrayToObject(arrayBytes);
@@ -561,11 +562,28 @@ namespace Valrara.Multiplayer
         {
             MemoryStream memStream = new MemoryStream();
             BinaryFormatter binForm = new BinaryFormatter();
+            binForm.Binder = new SaveContentBinder();
             memStream.Write(arrBytes, 0, arrBytes.Length);
             memStream.Seek(0, SeekOrigin.Begin);
             object obj = binForm.Deserialize(memStream);
 
             return obj;
+        }
+        // Binds only the save structure classes and lists of them; any other type is refused.
+        private sealed class SaveContentBinder : SerializationBinder
+        {
+            private static readonly Type[] m_saveTypes = { typeof(ValraraGameSave), typeof(ValraraGameSave_Shark), typeof(ValraraGameSave_Player),
+                typeof(ValraraGameSave_Entity), typeof(ValraraGameSave_EntityChest), typeof(ValraraGameSave_PlayerInventoryItem),
+                typeof(ValraraGameSave_Vector3), typeof(ValraraGameSave_Vector2) };
+
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                Type item = type != null && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>) ? type.GetGenericArguments()[0] : type;
+                if (item == null || Array.IndexOf(m_saveTypes, item) < 0)
+                    throw new SerializationException("Type not allowed in save content: " + typeName);
+                return type;
+            }
         }
         // Convert any serialized class to array bytes
         public byte[] ObjectToByteArray(System.Object obj)
@@ -596,6 +614,9 @@ namespace Valrara.Multiplayer
             int toSend = 0;
             toSend += m_save.m_entitys.Count;
             toSend += m_save.m_chest.Count;
+            // The shark and each player's own entry are sent and counted too.
+            if (m_save.m_shark != null)
+                toSend++;
             DebugPlus.Log("SendMapToAll. Start! [Data to send: " + toSend);
 
             // Send initial message to clients about how many datay we send them
@@ -610,7 +631,7 @@ namespace Valrara.Multiplayer
                     DebugPlus.Log("SendmapToAll. Process. Sending to next player <" + _player.m_networkPlayer.ipAddress + ":" + _player.m_networkPlayer.port + "> (" + toSend + ")");
 
                     // Send message
-                    m_networkView.RPC("RpcStarToWriteSaveContent", _player.m_networkPlayer, m_save.m_tagetName, toSend);
+                    m_networkView.RPC("RpcStarToWriteSaveContent", _player.m_networkPlayer, m_save.m_tagetName, toSend + m_save.m_player.FindAll(x => x != null && x.m_nickName == _player.m_nickName).Count);
 
 #region SendingTask
 

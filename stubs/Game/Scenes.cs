@@ -36,7 +36,9 @@ public static class GameScenes
         GameObject playerGo = Make("Player", null, typeof(Player), typeof(PersonController), typeof(CharacterController),
             typeof(PlayerStats), typeof(Pickup), typeof(MouseLook));
         playerGo.transform.position = new Vector3(0, 1, 0);
-        Make("Main Camera", playerGo.transform, typeof(Camera)).transform.localPosition = new Vector3(0, 0.6f, 0);
+        GameObject cameraGo = Make("Main Camera", playerGo.transform, typeof(Camera));
+        cameraGo.transform.localPosition = new Vector3(0, 0.6f, 0);
+        cameraGo.tag = "MainCamera";
         GameObject hook = Make("Hook", playerGo.transform, typeof(ItemCollector));
         hook.transform.localPosition = new Vector3(0, -1f, 3f);
         hook.GetComponent<ItemCollector>().pickupParticles = Make("PickupParticles", hook.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();

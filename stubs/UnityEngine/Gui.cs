@@ -12,10 +12,15 @@ namespace UnityEngine
         public static GUISkin skin { get; set; } = new GUISkin();
 
         // Draws the window's contents right away; only the title is recorded for the window itself.
+        // Layout groups left open by the window are reported as the engine does.
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
             GuiRecorder.Title(text);
+            int depth = GUILayout.s_depth;
             func(id);
+            if (GUILayout.s_depth != depth)
+                Debug.LogError("GUI Error: Invalid GUILayout state in " + text + " view. Verify that all layout Begin/End calls match");
+            GUILayout.s_depth = depth;
             return clientRect;
         }
 
@@ -47,12 +52,13 @@ namespace UnityEngine
 
         public static void Space(float pixels) { }
         public static void FlexibleSpace() { }
-        public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void EndHorizontal() { }
-        public static void BeginArea(Rect screenRect) { }
-        public static void EndArea() { }
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
-        public static void EndScrollView() { }
+        internal static int s_depth; // layout groups begun and not yet ended
+        public static void BeginHorizontal(params GUILayoutOption[] options) { s_depth++; }
+        public static void EndHorizontal() { s_depth--; }
+        public static void BeginArea(Rect screenRect) { s_depth++; }
+        public static void EndArea() { s_depth--; }
+        public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { s_depth++; return scrollPosition; }
+        public static void EndScrollView() { s_depth--; }
 
         public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }

@@ -150,7 +150,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>An ICMP round trip to an address, run in the background.</summary>
+    /// <summary>An ICMP round trip to an address, run in the background; done only when a reply came.</summary>
     public sealed class Ping
     {
         volatile bool m_Done;
@@ -166,11 +166,10 @@ namespace UnityEngine
                     using (var p = new System.Net.NetworkInformation.Ping())
                     {
                         PingReply r = p.Send(address, 2000);
-                        if (r.Status == IPStatus.Success) m_Time = (int)r.RoundtripTime;
+                        if (r.Status == IPStatus.Success) { m_Time = (int)r.RoundtripTime; m_Done = true; }
                     }
                 }
-                catch (Exception) { } // unreachable or invalid address: time stays -1
-                m_Done = true;
+                catch (Exception) { } // unreachable or invalid address: never done, as in the engine
             });
         }
 

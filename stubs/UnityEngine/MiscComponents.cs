@@ -7,10 +7,16 @@ namespace UnityEngine
     {
         private static Camera s_current;
 
-        // The camera set by SetupCurrent, else the first camera in the scene.
+        // The camera being rendered with; nothing renders here, so only the one set by SetupCurrent.
         public static Camera current
         {
-            get { return s_current != null ? s_current : FindObjectOfType<Camera>(); }
+            get { return s_current; }
+        }
+
+        // The first enabled camera tagged "MainCamera", in the order the cameras were made.
+        public static Camera main
+        {
+            get { return System.Array.Find(FindObjectsOfType<Camera>(), c => c.enabled && c.gameObject.tag == "MainCamera"); }
         }
 
         public static void SetupCurrent(Camera cur) { s_current = cur; }

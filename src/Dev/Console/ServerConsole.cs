@@ -70,7 +70,7 @@ namespace Valrara.Dev.Console
             else if (type == LogType.Error) msg = "[ERROR]";
             else msg = "[" + type + "]";
             msg += message;
-            var cursor = System.Console.CursorLeft;
+            var cursor = System.Console.IsOutputRedirected ? 0 : System.Console.CursorLeft;
             if (serverConsole.displaySender) System.Console.WriteLine("Send by " + sender);
             System.Console.WriteLine(msg);
             if (serverConsole.displayST) System.Console.WriteLine("stackTrace: " + stackTrace);
@@ -87,7 +87,7 @@ namespace Valrara.Dev.Console
             {
                 console.Initialize();
                 console.SetTitle("VALRARA.CONSOLE-" + Application.productName + " @" + Application.companyName);
-                DebugPlus.LogError("devConsole Initialized {Platform == " + Application.platform + "}");
+                DebugPlus.Log("devConsole Initialized {Platform == " + Application.platform + "}");
             }
             else
             {

@@ -28,8 +28,10 @@ namespace Valrara.Multiplayer.Hook
                         }
 
                         // Colliders disabled on pickup are enabled again before the object goes
-                        // back to the pool.
-                        PoolManager.singleton.ReturnToPool(item.iItem.index, item.gameObject);
+                        // back to the pool. A collected plank is already back there (inactive)
+                        // through RpcCollectPlank, and is not returned a second time.
+                        if (item.gameObject.activeSelf)
+                            PoolManager.singleton.ReturnToPool(item.iItem.index, item.gameObject);
                     }
                 }
                 pickedUpItems.Clear();

@@ -39,23 +39,23 @@ namespace Valrara.Multiplayer.Player
 
                 if (m_doFreeCamera)
                 {
-                    // The free camera is cloned once from the current camera and reused on later
+                    // The free camera is cloned once from the main camera and reused on later
                     // toggles.
                     if (m_newFreeCamera == null) // У нас еще не создан будущий свободный режим.
                     {
-                        m_newFreeCamera = Instantiate(Camera.current.gameObject,
-                                                      Camera.current.transform.position,
-                                                      Camera.current.transform.rotation).GetComponent<Camera>();
+                        m_newFreeCamera = Instantiate(Camera.main.gameObject,
+                                                      Camera.main.transform.position,
+                                                      Camera.main.transform.rotation).GetComponent<Camera>();
                     }
 
                     // Turns off the UI and player control so input only moves the camera.
                     SetActiveController(false); // Function.
 
-                    m_oldCamera = Camera.current;
+                    m_oldCamera = Camera.main;
                     // Activated before it becomes the current camera.
                     m_newFreeCamera.gameObject.SetActive(true); // Нужно заранее его включить.
 
-                    m_newFreeCamera.gameObject.transform.position = Camera.current.transform.position;
+                    m_newFreeCamera.gameObject.transform.position = Camera.main.transform.position;
                     Camera.SetupCurrent(m_newFreeCamera);
 
                     m_oldCamera.gameObject.SetActive(false);
@@ -76,8 +76,8 @@ namespace Valrara.Multiplayer.Player
             {
                 if (m_newFreeCamera != null)
                 {
-                    // Moves only while the free camera is the one rendering.
-                    if (Camera.current.transform == m_newFreeCamera.transform)
+                    // Moves only while the free camera is the main camera.
+                    if (Camera.main.transform == m_newFreeCamera.transform)
                     {
                         float turnSpeed = 90.0f;
                         float verticalSpeed = 4f;

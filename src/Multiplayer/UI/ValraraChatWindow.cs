@@ -385,15 +385,19 @@ namespace Valrara.Multiplayer.UI
                         WriteChatMessage("SYSTEM", "This command needs one more argument.", Color.red, FontStyle.Italic);
 						return;
                     }
-                    // int.Parse throws on non-numeric input, and nothing here catches it.
-                    int m_id = int.Parse(m_args[1]);
+                    // A non-numeric id is an item that does not exist.
+                    int m_id;
+                    if (!int.TryParse(m_args[1], out m_id))
+                        m_id = -1;
 					// Only item ids from 0 to 37 inclusive are accepted.
 					if (m_id >= 0 && m_id <= 37)
 					{
                         int m_count = 1;
                         // The count defaults to 1. For example, "/give 5 3" adds 3 of item 5.
-                        if (m_args.Length > 2)
-                            m_count = int.Parse(m_args[2]);
+                        if (m_args.Length > 2 && !int.TryParse(m_args[2], out m_count)) {
+                            WriteChatMessage("SYSTEM", "Item count is not a number.", Color.red, FontStyle.Italic);
+                            return;
+                        }
 
 						ItemIndex m_itemId = (ItemIndex)m_id;
 						ValraraInitializedPlayer.r_inventory.AddItem(m_itemId, m_count);

@@ -41,7 +41,8 @@ namespace Valrara.Multiplayer.World
 
         public void OnMenuClose()
         {
-            if (this != null && this.gameObject != null && this.gameObject.activeInHierarchy && isOpen)
+            // Only a chest this player has open is closed; others may have it open too.
+            if (this != null && this.gameObject != null && this.gameObject.activeInHierarchy && m_open.ContainsKey(Network.player) && m_open[Network.player])
             {
                 this.Close();
             }

@@ -38,6 +38,7 @@ namespace Valrara.Multiplayer.World
         {
             RemoveResult      _result       = new RemoveResult(false, false, null);
             int               _addedAmount  = 0;
+            bool              _reselect     = false;
 
             Slot[] _allSlots = this.allSlots.ToArray();
             for (int x = 0; x < _allSlots.Length; x++)
@@ -50,6 +51,8 @@ namespace Valrara.Multiplayer.World
                         // Result fill.
                         _result.succeded = true;
                         _result.slot = _slot;
+                        // Any selected hotbar slot taken from is reselected, not only the last one.
+                        _reselect |= PlayerInventory.Singleton.hotbar.IsSelectedHotSlot(_slot);
                         // Do remove.
                         int _remaining = amount - _addedAmount;
                         if(_slot.amount >= _remaining)
@@ -71,7 +74,7 @@ namespace Valrara.Multiplayer.World
                     }
                 }
             }
-            if (PlayerInventory.Singleton.hotbar.IsSelectedHotSlot(_result.slot))
+            if (_reselect)
             {
                 PlayerInventory.Singleton.hotbar.ReselectCurrentSlot();
             }

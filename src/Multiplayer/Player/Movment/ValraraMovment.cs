@@ -234,10 +234,10 @@ namespace Valrara.Multiplayer.Player.Movment
                     this.m_networkView.RPC("RpcWritePlayerRoration", RPCMode.Others, Network.player, _myView.m_rotation);
                 }
 
-                if(Camera.current.transform.localRotation != _myView.m_cameraRotation)
+                if(Camera.main.transform.localRotation != _myView.m_cameraRotation)
                 {
-                    _myView.m_cameraRotation = Camera.current.transform.localRotation;
-                    this.m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, Camera.current.transform.localRotation);
+                    _myView.m_cameraRotation = Camera.main.transform.localRotation;
+                    this.m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, Camera.main.transform.localRotation);
                 }
 
                 ViewData.MovmentState MovmentState = ViewData.MovmentState.IDLE;
@@ -356,9 +356,8 @@ namespace Valrara.Multiplayer.Player.Movment
             ValraraMovment.ViewData _view = ValraraMovment.GetViewData(_player);
             if (_view == null)
                 return;
-            _view.m_position = position;
-
             var distanceToDificuleteRotation = (position - _view.m_position) * 3;
+            _view.m_position = position;
             var directionRelativeToMe = _view.m_trasfrom.transform.TransformDirection(distanceToDificuleteRotation);
             // Testing to fix rotation problems.
             if (directionRelativeToMe.x > 0.1f)

@@ -127,7 +127,11 @@ namespace Valrara.Multiplayer.UI.Fragment
                     m_hostSellectingSave = false;
                     // When no save is selected there is no map to reset, so the RPC is skipped;
                     // the picker still closes.
-                    if (string.IsNullOrEmpty(ValraraBasePlayerManagment.m_receivedMapName)) return;
+                    if (string.IsNullOrEmpty(ValraraBasePlayerManagment.m_receivedMapName))
+                    {
+                        GUILayout.EndHorizontal();
+                        return;
+                    }
                     ValraraSaveMaestro._valraraSaveMaestro.m_networkView.RPC("RpcDoNewMap", RPCMode.All);
                 }
                 GUILayout.EndHorizontal();
@@ -140,10 +144,14 @@ namespace Valrara.Multiplayer.UI.Fragment
                     if (GUILayout.Button("Select" + (ValraraBasePlayerManagment.m_receivedMapName == m_saves[i] ? " (Loaded)" : string.Empty), GUILayout.Height(30), GUILayout.Width(100)))
                     {
                         SingletonGeneric<SoundManager>.Singleton.PlaySound("UIClick", 1f, 1f);
-                        // Selecting the save already loaded does nothing, and the return also
-                        // skips the rest of this frame's layout.
+                        // Selecting the save already loaded does nothing; the row and the scroll
+                        // view are closed before the return skips the rest of this frame's layout.
                         if (ValraraBasePlayerManagment.m_receivedMapName == m_saves[i])
+                        {
+                            GUILayout.EndHorizontal();
+                            GUILayout.EndScrollView();
                             return;
+                        }
                         // The list may be stale, so the file is checked on disk before its name is
                         // broadcast.
                         if (new FileInfo("valrara/save/" + m_saves[i]).Exists)

@@ -119,6 +119,8 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
         ValraraChatWindow.SendInbuildMessage(true, "Error. Savegame fatal.");
         DebugPlus.LogError("Savegame button error.");
         DebugPlus.LogException(ex);
+        // No save was started, so the next click may try again.
+        ValraraSaveMaestro.m_isSavingGameProcessUI = false;
       }
 
     }
