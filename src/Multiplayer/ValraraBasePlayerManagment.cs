@@ -155,16 +155,13 @@ namespace Valrara.Multiplayer
             if (Network.isServer && m_startingTheGame)
             {
                 RealPlayer fp = null;
+                RealPlayer host = GetPlayer(Network.player);
                 foreach (RealPlayer item in m_players)
                 {
-                    if (!item.m_sendingItemsDone && (object)item != (object)GetPlayer(Network.player))
+                    if (!item.m_sendingItemsDone && (object)item != (object)host)
                     {
                         fp = item;
                     }
-                }
-                if ((object)fp == (object)GetPlayer(Network.player))
-                {
-                    fp = null;
                 }
                 if (fp == null)
                 {

@@ -234,10 +234,11 @@ namespace Valrara.Multiplayer.Player.Movment
                     this.m_networkView.RPC("RpcWritePlayerRoration", RPCMode.Others, Network.player, _myView.m_rotation);
                 }
 
-                if(Camera.main.transform.localRotation != _myView.m_cameraRotation)
+                Transform _camera = Camera.main.transform;
+                if(_camera.localRotation != _myView.m_cameraRotation)
                 {
-                    _myView.m_cameraRotation = Camera.main.transform.localRotation;
-                    this.m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, Camera.main.transform.localRotation);
+                    _myView.m_cameraRotation = _camera.localRotation;
+                    this.m_networkView.RPC("RpcWritePlayerCameraRoration", RPCMode.Others, Network.player, _camera.localRotation);
                 }
 
                 ViewData.MovmentState MovmentState = ViewData.MovmentState.IDLE;
