@@ -12,12 +12,12 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
   {
     public static void DoGUI()
     {
-      int width = 0x118;
-      int x = 200;
-      int height = 0xB2;
-      int startGameButtonHeight = 0x1E;
+      int width = 280;
+      int offsetY = 200;
+      int height = 178;
+      int startGameButtonHeight = 30;
       // The window is centred horizontally and pushed 200 pixels below the vertical centre.
-      var pauseWindow = new Rect((Screen.width / 2) - (width / 2) + 0, (Screen.height / 2) - (height / 2) + x, width, height);
+      var pauseWindow = new Rect((Screen.width / 2) - (width / 2), (Screen.height / 2) - (height / 2) + offsetY, width, height);
       GUI.Box(pauseWindow, string.Empty);
       GUILayout.BeginArea(pauseWindow);
       if (Network.isServer)
@@ -31,25 +31,14 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
         GUI.skin.label.alignment = TextAnchor.MiddleLeft;
         GUILayout.BeginHorizontal();
         GUI.skin.textField.alignment = TextAnchor.MiddleCenter;
-        ValraraConfiguration.m_used.m_hostGameName = GUILayout.TextField(ValraraConfiguration.m_used.m_hostGameName, new GUILayoutOption[]
-        {
-          GUILayout.ExpandWidth(true),
-          GUILayout.Height(25f)
-        });
+        ValraraConfiguration.m_used.m_hostGameName = GUILayout.TextField(ValraraConfiguration.m_used.m_hostGameName, GUILayout.ExpandWidth(true), GUILayout.Height(25f));
         GUI.skin.textField.alignment = TextAnchor.MiddleLeft;
         GUI.skin.label.alignment = TextAnchor.MiddleCenter;
-        GUILayout.Label(".demps", new GUILayoutOption[]
-        {
-          GUILayout.Width(60f),
-          GUILayout.Height(25f)
-        });
+        GUILayout.Label(".demps", GUILayout.Width(60f), GUILayout.Height(25f));
         GUI.skin.label.alignment = TextAnchor.MiddleLeft;
         GUILayout.EndHorizontal();
 
-        if (GUILayout.Button("Save game", new GUILayoutOption[]
-        {
-          GUILayout.Height((float)startGameButtonHeight)
-        }))
+        if (GUILayout.Button("Save game", GUILayout.Height(startGameButtonHeight)))
         {
           SoundManager.Singleton.PlaySound("UIClick");
           _startGameButton();
@@ -58,11 +47,7 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
       else if (Network.isClient)
       {
         GUI.skin.box.alignment = TextAnchor.MiddleCenter;
-        GUILayout.Box("If you leave and host will not save the game, \nyou will lose all your items!", new GUILayoutOption[]
-        {
-          GUILayout.ExpandWidth(true),
-          GUILayout.ExpandHeight(true)
-        });
+        GUILayout.Box("If you leave and host will not save the game, \nyou will lose all your items!", GUILayout.ExpandWidth(true), GUILayout.ExpandHeight(true));
         GUI.skin.box.alignment = TextAnchor.MiddleLeft;
       }
       GUILayout.Space(5);
