@@ -124,9 +124,9 @@ namespace Valrara.Tests
             Directory.CreateDirectory("valrara/save");
             File.Delete("valrara/save/rules_resave.demps");
             players.Remove(host); // the host's lookup finds nothing: the save fails
-            try { E.Call(typeof(_uiPauseMenu), "_startGameButton"); }
+            try { E.Call(typeof(_uiPauseMenu), "_saveGameButton"); }
             finally { players.Insert(0, host); }
-            E.Call(typeof(_uiPauseMenu), "_startGameButton");
+            E.Call(typeof(_uiPauseMenu), "_saveGameButton");
             E.RunUntil(() => File.Exists("valrara/save/rules_resave.demps") && !ValraraSaveMaestro.m_isSavingGameProcessUI);
         }
 

@@ -15,7 +15,7 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
       int width = 280;
       int offsetY = 200;
       int height = 178;
-      int startGameButtonHeight = 30;
+      int saveGameButtonHeight = 30;
       // The window is centred horizontally and pushed 200 pixels below the vertical centre.
       var pauseWindow = new Rect((Screen.width / 2) - (width / 2), (Screen.height / 2) - (height / 2) + offsetY, width, height);
       GUI.Box(pauseWindow, string.Empty);
@@ -38,10 +38,10 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
         GUI.skin.label.alignment = TextAnchor.MiddleLeft;
         GUILayout.EndHorizontal();
 
-        if (GUILayout.Button("Save game", GUILayout.Height(startGameButtonHeight)))
+        if (GUILayout.Button("Save game", GUILayout.Height(saveGameButtonHeight)))
         {
           SoundManager.Singleton.PlaySound("UIClick");
-          _startGameButton();
+          _saveGameButton();
         }
       }
       else if (Network.isClient)
@@ -60,7 +60,7 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
     /// Collects the host's inventory and either saves at once or asks clients for their data first.
     /// m_isSavingGameProcessUI stops a second click from starting a second save.
     /// </summary>
-    private static void _startGameButton()
+    private static void _saveGameButton()
     {
       try
       {
