@@ -12,8 +12,8 @@ namespace Valrara.Multiplayer.UI.Fragment.Game
       int width = Screen.width;
       int height = Screen.height;
       // The first box fills the whole screen to cover the game.
-      var fated = new Rect((Screen.width / 2) - (width / 2), (Screen.height / 2) - (height / 2), width, height);
-      GUI.Box(fated, string.Empty);
+      var fullScreen = new Rect((Screen.width / 2) - (width / 2), (Screen.height / 2) - (height / 2), width, height);
+      GUI.Box(fullScreen, string.Empty);
 
       width = 350;
       height = 150;
