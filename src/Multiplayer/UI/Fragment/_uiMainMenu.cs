@@ -245,7 +245,7 @@ namespace Valrara.Multiplayer.UI.Fragment
       GUILayout.Space(3);
       GUILayout.Label("Max players: " + ValraraInitializedPlayer.u_hostPlayers);
       // The slider keeps the player count between 2 and 16; rounding snaps it to whole players.
-      ValraraInitializedPlayer.u_hostPlayers = Mathf.RoundToInt(GUILayout.HorizontalSlider((float)ValraraInitializedPlayer.u_hostPlayers, 2f, 16f));
+      ValraraInitializedPlayer.u_hostPlayers = Mathf.RoundToInt(GUILayout.HorizontalSlider(ValraraInitializedPlayer.u_hostPlayers, 2f, 16f));
       if (GUILayout.Button("Host", GUILayout.Height(40)))
       {
         if (ServerValraraPlayer.HaveBaned(ValraraInitializedPlayer.u_hostGameName))
@@ -369,8 +369,7 @@ namespace Valrara.Multiplayer.UI.Fragment
     private static void TestConnection()
     {
       connectionTestResult = Network.TestConnection();
-      ConnectionTesterStatus testResult = connectionTestResult;
-      switch (testResult)
+      switch (connectionTestResult)
       {
         case ConnectionTesterStatus.Error:
           testMessage = "Problem determining NAT capabilities";
