@@ -95,7 +95,7 @@ namespace Valrara.Multiplayer
                 return;
             }
             p.m_nickName = _nickname;
-            m_networkView.RPC("RpcWriteRealPlayer", RPCMode.All, _player, _nickname, System.Convert.ToInt32(Network.player == _player ? true : false), System.Convert.ToInt32(true), colorR, colorG, colorB);
+            m_networkView.RPC("RpcWriteRealPlayer", RPCMode.All, _player, _nickname, System.Convert.ToInt32(Network.player == _player), System.Convert.ToInt32(true), colorR, colorG, colorB);
             if (!string.IsNullOrEmpty(m_receivedMapName))
             {
                 m_networkView.RPC("RpcSendMapName", _player, m_receivedMapName);
@@ -154,23 +154,23 @@ namespace Valrara.Multiplayer
             ValraraShark._tryToClearPlayerShark(_player);
             if (Network.isServer && m_startingTheGame)
             {
-                RealPlayer fp = null;
+                RealPlayer notDone = null;
                 RealPlayer host = GetPlayer(Network.player);
                 foreach (RealPlayer item in m_players)
                 {
-                    if (!item.m_sendingItemsDone && (object)item != (object)host)
+                    if (!item.m_sendingItemsDone && item != host)
                     {
-                        fp = item;
+                        notDone = item;
                     }
                 }
-                if (fp == null)
+                if (notDone == null)
                 {
                     DebugPlus.Log("Saving. (ByDisconnectedPlayer)");
                     ValraraSaveMaestro._valraraSaveMaestro.StartCoroutine(ValraraSaveMaestro._valraraSaveMaestro.SaveValraraGame(ValraraConfiguration.m_used.m_hostGameName));
                 }
                 else
                 {
-                    DebugPlus.Log("Player " + fp.m_nickName + " is still not done with sending. (ByDisconnectedPlayer)");
+                    DebugPlus.Log("Player " + notDone.m_nickName + " is still not done with sending. (ByDisconnectedPlayer)");
                 }
             }
             return;
