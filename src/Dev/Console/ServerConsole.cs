@@ -70,7 +70,6 @@ namespace Valrara.Dev.Console
             else if (type == LogType.Error) msg = "[ERROR]";
             else msg = "[" + type + "]";
             msg += message;
-            var cursor = System.Console.IsOutputRedirected ? 0 : System.Console.CursorLeft;
             if (serverConsole.displaySender) System.Console.WriteLine("Send by " + sender);
             System.Console.WriteLine(msg);
             if (serverConsole.displayST) System.Console.WriteLine("stackTrace: " + stackTrace);
