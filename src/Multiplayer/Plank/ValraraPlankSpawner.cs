@@ -157,7 +157,7 @@ namespace Valrara.Multiplayer.Plank
                             {
                                 // The dragging player already moves the plank locally; everyone
                                 // else follows the reported drag position.
-                                if (!(plank.m_dragger == Network.player))
+                                if (plank.m_dragger != Network.player)
                                 {
                                     plank.m_plankTransform.position = Vector3.Slerp(plank.m_plankTransform.position,
                                                                                     plank.m_newDragPosition,

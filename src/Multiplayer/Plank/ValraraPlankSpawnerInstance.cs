@@ -31,9 +31,9 @@ namespace Valrara.Multiplayer.Plank
                 // it.
                 Vector3 pos = new Vector3(Random.Range(-spawnWidth, spawnWidth), 0, spawnZ);
                 // The int overload excludes the maximum, so spawnMaxAmount itself is never drawn.
-                int num = Random.Range(spawnMinAmount, spawnMaxAmount);
+                int spawnAmount = Random.Range(spawnMinAmount, spawnMaxAmount);
 
-                for (int i = 0; i < num; i++)
+                for (int i = 0; i < spawnAmount; i++)
                 {
                     ItemIndex itemToSpawn = dropper.GetItemToSpawn();
                     if (itemToSpawn != ItemIndex.None)
