@@ -155,7 +155,7 @@ namespace Valrara.Multiplayer.Player.Movment
             GameObject asset = (GameObject)ValraraResourcesLoader.getAsset("m_playerModel");
             if(asset != null)
             {
-                GameObject charModel = (GameObject)Instantiate(asset, start, Quaternion.identity);
+                GameObject charModel = Instantiate(asset, start, Quaternion.identity);
                 newView.m_trasfrom = charModel.transform;
                 newView.m_animator = charModel.GetComponent<Animator>();
                 newView.m_animator.SetBool("move", false);
