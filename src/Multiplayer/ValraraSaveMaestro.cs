@@ -405,10 +405,10 @@ namespace Valrara.Multiplayer
             m_loadedSaveData = null;
             DebugPlus.Log("LoadValraraSave. Start!");
 
-            float _loadBlockPleacerTimeMax = Time.time;
+            float _loadBlockPleacerStart = Time.time;
 
             // Wait for block pleacer to be loaded
-            while (FindObjectOfType<BlockPlacer>() == null && Time.time < _loadBlockPleacerTimeMax + 5)
+            while (FindObjectOfType<BlockPlacer>() == null && Time.time < _loadBlockPleacerStart + 5)
                 yield return null;
 
             // Try to find pleacer again
