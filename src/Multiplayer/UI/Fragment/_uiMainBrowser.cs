@@ -13,7 +13,7 @@ namespace Valrara.Multiplayer.UI.Fragment
     public static class _uiMainBrowser
     {
         public static bool m_doBrowser = false;
-        static bool first = false;
+        static bool m_refreshStarted = false;
 
         /// <summary>
         /// Returns true only on the very first call, after starting a host list refresh; later
@@ -21,9 +21,9 @@ namespace Valrara.Multiplayer.UI.Fragment
         /// </summary>
         public static bool Clear()
         {
-            if (!first)
+            if (!m_refreshStarted)
             {
-                first = true;
+                m_refreshStarted = true;
                 ValraraMaestro.m_maestro.StartCoroutine(ValraraMaestro.m_maestro.RefreshHostData());
                 return true;
             }
