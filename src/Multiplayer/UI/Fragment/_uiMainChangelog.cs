@@ -62,8 +62,8 @@ namespace Valrara.Multiplayer.UI.Fragment
         /// </summary>
         static _uiMainChangelog()
         {
-            List<string[]> m_newss = new List<string[]>();
-            m_newss.Add(new string[]{
+            m_news = new List<string[]>();
+            m_news.Add(new string[]{
                 "Update 9 (v1.02d_dev) (2017.02.06) (Before release)",
                 "One shark per player",
                 "Chest synchronizations (Test)",
@@ -71,11 +71,11 @@ namespace Valrara.Multiplayer.UI.Fragment
                 "Save game fixes.",
                 "In the menu there is no more night."
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 8 (v1.02c) (2017.01.22) (Before release)",
                 "Updating valrara to Raft v1.05"
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 7 (v1.02b) (2017.01.22) (Before release)",
                 "Saving and loading game.",
                 "Limit of player increased to 16.",
@@ -90,36 +90,36 @@ namespace Valrara.Multiplayer.UI.Fragment
                 "Now you can hide chat window.",
                 "Now the server will disconnect players who use the same nickname."
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 6 (v1.02a_dev) (2017.01.21) (Before release)"
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 5 (v1.01b) (2017.01.19) (Before release)",
                 "Server browser added - Allow easier connect to others, if you have directly connection issues, try this!",
                 "Connection test - Now you can test your connection status. How anyone can connect with you and whether you should use NAT. To test, just click 'Test connection.' button on valrara main menu window.",
                 "Network&&client error fixes."
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 4 (v1.01) (2017.01.17) (Before release)",
                 "Disconnect from server as client fixed.",
                 "Net synchronization fixed.",
                 "Plank movment improved.",
                 "Player Y position fixed."});
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                     "Update 3 (2017.01.16) (Before release)",
                 "Added more player movement animations.",
                 "Deatch synchronized.",
                 "Improved shark (Can destroy blocks).",
                 "Block destroy synchronization."
                 });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 2 (2017.01.15) (Before release)",
                 "Added player movement animations.",
                 "Dropping items from inventory are now synchronized.",
                 "Added free camera.",
                 "Probably all things to collect, are synchronized."
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 1 (2017.01.14) (Before release)",
                 "Added hook synchronizations.",
                 "Added building synchronizations.",
@@ -128,15 +128,12 @@ namespace Valrara.Multiplayer.UI.Fragment
                 "Improved chat.",
                 "Added chat commands. (Only host can use)"
             });
-            m_newss.Add(new string[]{
+            m_news.Add(new string[]{
                 "Update 0 (2017.01.13) (Before release)",
                 "Host&client connection.",
                 "Added movment synchronizations.",
                 "Added basic chat system."
             });
-            // The list is built in a local and only assigned when complete, so DoGUI never sees a
-            // partly filled list.
-            m_news = m_newss;
 
             m_scrollView = Vector2.zero;
         }
