@@ -35,8 +35,7 @@ namespace Valrara.Multiplayer
             if (!Directory.Exists(_relFolder))
                 Directory.CreateDirectory(_relFolder);
 
-            string _relPath = _relFolder;
-            if (File.Exists(_relPath + name + ".demps"))
+            if (File.Exists(_relFolder + name + ".demps"))
                 return true;
 
             return false;
@@ -50,10 +49,9 @@ namespace Valrara.Multiplayer
             if(!Directory.Exists(_relFolder))
                 Directory.CreateDirectory(_relFolder);
 
-            string _relPath = _relFolder;
-            if (File.Exists(_relPath + name + ".demps"))
+            if (File.Exists(_relFolder + name + ".demps"))
             {
-                FileInfo _info = new FileInfo(_relPath + name + ".demps");
+                FileInfo _info = new FileInfo(_relFolder + name + ".demps");
                 value = _info.Length;
                 return true;
             }
@@ -565,9 +563,7 @@ namespace Valrara.Multiplayer
             binForm.Binder = new SaveContentBinder();
             memStream.Write(arrBytes, 0, arrBytes.Length);
             memStream.Seek(0, SeekOrigin.Begin);
-            object obj = binForm.Deserialize(memStream);
-
-            return obj;
+            return binForm.Deserialize(memStream);
         }
         // Binds only the save structure classes and lists of them; any other type is refused.
         private sealed class SaveContentBinder : SerializationBinder
